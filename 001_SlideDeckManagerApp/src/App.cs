@@ -63,6 +63,8 @@ public class App : Application
     /// </summary>
     public static void WireCore()
     {
+        // Off Windows the program runs its macOS layer.
+        IPlatform.Current = OperatingSystem.IsWindows() ? new WindowsPlatform() : new MacPlatform();
         Ui.Post = a => Dispatcher.UIThread.Post(a);
         // Runs the action inline when already on the UI thread, so a call from the UI thread
         // doesn't dispatch to itself and wait.

@@ -105,10 +105,12 @@ public static class Dlg
     /// <param name="password"><c>TextBox</c> just hides the characters ; that's all
     /// Avalonia has for it.</param>
     public static async Task<string?> Prompt(Window? owner, string title, string message, string initial = "",
-        bool required = false, string ok = "OK", bool password = false, Func<string, string?>? validate = null)
+        bool required = false, string ok = "OK", bool password = false, Func<string, string?>? validate = null,
+        bool multiline = false)
     {
         var box = new TextBox { Text = initial, Margin = new Thickness(0, 14, 0, 0) };
         if (password) box.PasswordChar = '●';
+        if (multiline) { box.AcceptsReturn = true; box.TextWrapping = TextWrapping.Wrap; }
         var error = new TextBlock { Foreground = BrushFor(Kind.Danger), TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 6, 0, 0), IsVisible = false };
         var content = new StackPanel { Children = { box, error } };

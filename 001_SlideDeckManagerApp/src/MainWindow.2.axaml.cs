@@ -70,12 +70,12 @@ public partial class MainWindow : Window
 
     // ============================ Bulk actions ============================
 
-    private static bool CanCheck(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Missing)
+    private static bool CanCheck(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Replaced)
         && (!d.CheckedAt.HasValue || d.Status == DeckStatus.Issue);
     private static bool CanSend(Deck d) => d.Status is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue;
-    private static bool CanIssue(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Missing);
-    private static bool CanRemove(Deck d) => d.Status is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Missing;
-    private static bool CanMove(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Missing);
+    private static bool CanIssue(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Replaced);
+    private static bool CanRemove(Deck d) => d.Status is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Replaced;
+    private static bool CanMove(Deck d) => d.Status is not (DeckStatus.Sending or DeckStatus.Replaced);
 
     private void RefreshBulk()
     {
@@ -102,12 +102,12 @@ public partial class MainWindow : Window
         BulkMoveButton.IsEnabled = sel.Any(CanMove);
         int nc = sel.Count(CanCheck), ns = sel.Count(CanSend), nw = sel.Count(d => d.Status == DeckStatus.Queued),
             np = sel.Count(d => d.Status == DeckStatus.Sent), na = sel.Count(CanIssue), nr = sel.Count(CanRemove);
-        Set(BulkCheckButton, nc, Shortcut.With($"Mark {Count(nc, sel.Count)} as checked", "K"));
-        Set(BulkSendButton, ns, Shortcut.With($"Send {Count(ns, sel.Count)} to {(rooms.Count == 1 ? rooms[0] : "their rooms")}", "Enter"));
-        Set(BulkCancelButton, nw, $"Cancel {Count(nw, sel.Count)} waiting to send");
-        Set(BulkPullBackButton, np, $"Pull back {Count(np, sel.Count)} from rooms");
-        Set(BulkIssueButton, na, Shortcut.With($"Mark {Count(na, sel.Count)} as issue", "I"));
-        Set(BulkRemoveButton, nr, $"Remove {Count(nr, sel.Count)} from list");
+        SetCountButton(BulkCheckButton, nc, Shortcut.With($"Mark {Count(nc, sel.Count)} as checked", "K"));
+        SetCountButton(BulkSendButton, ns, Shortcut.With($"Send {Count(ns, sel.Count)} to {(rooms.Count == 1 ? rooms[0] : "their rooms")}", "Enter"));
+        SetCountButton(BulkCancelButton, nw, $"Cancel {Count(nw, sel.Count)} waiting to send");
+        SetCountButton(BulkPullBackButton, np, $"Pull back {Count(np, sel.Count)} from rooms");
+        SetCountButton(BulkIssueButton, na, Shortcut.With($"Mark {Count(na, sel.Count)} as issue", "I"));
+        SetCountButton(BulkRemoveButton, nr, $"Remove {Count(nr, sel.Count)} from list");
     }
 
     /// <summary>

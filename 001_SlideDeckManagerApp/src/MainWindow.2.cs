@@ -17,11 +17,9 @@ namespace SlideDeckManager.App
             /// Builds one room card; its bindings resolve against the room item, so every binding
             /// path names a member of that item.
             /// </summary>
-            public static object Build_11(IServiceProvider serviceProvider)
+            public static object Build_11(MainWindow window)
             {
-                // The root window supplies the click handlers and the shared brush resources, so
-                // it must exist before any button or resource lookup below.
-                var window = CreateContext(serviceProvider).RootObject;
+                // The window supplies the click handlers and the shared brush resources.
 
                 // ClipToBounds keeps the square accent strip inside the card's rounded corners;
                 // zero padding lets the strip run to the edges, with spacing moved to the inner
@@ -120,10 +118,9 @@ namespace SlideDeckManager.App
 
                 var backupPillText = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold };
                 backupPillText[!TextBlock.TextProperty] = new Binding("BackupPillText");
-                // Both classes bind to the same negated value, so they are always added and
-                // removed together.
+                // Muted without a backup machine, normal with one.
                 backupPillText.BindClass("muted", new Binding("!HasBackupMachine"), null);
-                backupPillText.BindClass("normal", new Binding("!HasBackupMachine"), null);
+                backupPillText.BindClass("normal", new Binding("HasBackupMachine"), null);
                 backupPillContent.Children.Add(backupPillText);
 
                 var mainDetailText = new TextBlock
@@ -190,7 +187,7 @@ namespace SlideDeckManager.App
 
                 var filesList = new ItemsControl
                 {
-                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_12(serviceProvider))
+                    ItemTemplate = ItemRowTemplate
                 };
                 filesList[!ItemsControl.ItemsSourceProperty] = new Binding("Files");
                 content.Children.Add(filesList);

@@ -95,23 +95,23 @@ public partial class MainWindow : Window
         var deck = _current;
         if (deck is null) return;
         var s = deck.Status;
-        var done = s == DeckStatus.Done;
+        var done = deck.IsUsed;
         var roomName = deck.RoomName;
 
         // Checking is offered once per deck, and again after it was marked as an issue.
-        CheckButton.IsVisible = !done && s != DeckStatus.Superseded && (deck.CheckedAt is null || s == DeckStatus.Issue);
-        SendButton.IsVisible = s is DeckStatus.New or DeckStatus.Edited or DeckStatus.Issue or DeckStatus.Sent or DeckStatus.Superseded;
+        CheckButton.IsVisible = !done && s != DeckStatus.Replaced && (deck.CheckedAt is null || s == DeckStatus.Issue);
+        SendButton.IsVisible = s is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Sent or DeckStatus.Replaced;
         SendButton.Content = s == DeckStatus.Sent ? Shortcut.With($"Resend to {roomName}", "Enter")
-                          : s == DeckStatus.Superseded ? $"Send this older version to {roomName}"
+                          : s == DeckStatus.Replaced ? $"Send this older version to {roomName}"
                           : Shortcut.With($"Send to {roomName}", "Enter");
         SendButton.Classes.Set("primary", s != DeckStatus.Sent);
         CancelSendButton.IsVisible = s == DeckStatus.Queued;
         PullBackButton.IsVisible = s == DeckStatus.Sent;
-        IssueButton.IsVisible = !done && s != DeckStatus.Superseded;
+        IssueButton.IsVisible = !done && s != DeckStatus.Replaced;
 
-        RemoveButton.IsVisible = s is DeckStatus.New or DeckStatus.Edited or DeckStatus.Issue or DeckStatus.Superseded;
-        DeckRoom.IsEnabled = !done && s != DeckStatus.Superseded;
-        RenameButton.IsVisible = !done && s != DeckStatus.Superseded;
+        RemoveButton.IsVisible = s is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Replaced;
+        DeckRoom.IsEnabled = !done && s != DeckStatus.Replaced;
+        RenameButton.IsVisible = !done && s != DeckStatus.Replaced;
 
         var room = S.Config.Room(deck.RoomId);
         // A null from UsesSlideImages counts as "not converting", so the note appears only when
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         var deck = _current;
         var note = await Dlg.Prompt(this, "Mark as issue",
             "What's wrong with " + deck.FileName + "? This note is saved with the deck and in the log.",
-            deck.Note, multiline: true, okText: "Mark issue");
+            deck.Note, multiline: true, ok: "Mark issue");
         if (note is null) return;
         S.MarkIssue(deck, note);
         // Only refresh the note box if that deck is still the one on display.
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         var room = S.Config.Room(deck.RoomId);
         if (room is null) { await Dlg.Info(this, "Choose a room", "Pick the room this deck goes to first.", Dlg.Kind.Warning); return; }
         if (!room.Enabled) { await Dlg.Info(this, "Room switched off", room.Name + " is switched off in Settings.", Dlg.Kind.Warning); return; }
-        if (deck.Status == DeckStatus.Superseded)
+        if (deck.Status == DeckStatus.Replaced)
         { if (!await Dlg.Confirm(this, "Send an older version?", $"A newer version of this deck has already been sent to {room.Name}. Sending this one makes it the current version again (with a new _v number) and moves the newer copy to _old.", "Send older version", "Cancel", Dlg.Kind.Warning)) return; }
         else if (deck.Status == DeckStatus.Sent)
         { if (!await Dlg.Confirm(this, "Resend to " + room.Name + "?", "The copy on the room machine (" + deck.SentName + ") is replaced in place with the library copy.", "Resend", "Cancel", Dlg.Kind.Info)) return; }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         var msg = $"The name used on the room machine. The extension ({deck.SendExtension}) stays the same."
                   + (deck.IsRenamed ? "\nSpeaker's original file: " + deck.FileName : "")
                   + (deck.Status == DeckStatus.Sent ? $"\n\nIt's already on {deck.RoomName}'s machine as {deck.SentName}: that copy will be pulled back and the deck sent again under the new name." : "");
-        var newName = await Dlg.Prompt(this, "Rename deck", msg, deck.SendStem, multiline: true, okText: "Rename", validate: AppState.ValidateDeckName);
+        var newName = await Dlg.Prompt(this, "Rename deck", msg, deck.SendStem, multiline: true, ok: "Rename", validate: AppState.ValidateDeckName);
         if (newName is null) return;
         // A deck that's sent changes on the room machine first: it's pulled back from
         // the room slot and sent again under the new name, with a busy window.
@@ -439,10 +439,10 @@ public partial class MainWindow : Window
                 // A folder that can't be listed is skipped completely, not partly imported.
                 try { files = Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories).ToList(); } catch { continue; }
                 foreach (var f in files)
-                    if (!IsIgnoredPath(f) && !f.Contains(".key" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    if (!IsSystemArtifact(f) && !f.Contains(".key" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         yield return f;
             }
-            else if (File.Exists(p) || Directory.Exists(p)) { if (!IsIgnoredPath(p)) yield return p; }
+            else if (File.Exists(p) || Directory.Exists(p)) { if (!IsSystemArtifact(p)) yield return p; }
         }
     }
 
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
         {
             if (await Dlg.Confirm(this, "Add a room first", "Decks are sorted by room, and no rooms are set up yet. Open Settings now?",
                     "Open Settings", "Cancel", Dlg.Kind.Info))
-                await OpenSettings(highlight: true);
+                await OpenSettings(rooms: true);
             // Check again after Settings closes. The user may have cancelled or still added no
             // room.
             if (S.Config.Rooms.Count == 0) return;

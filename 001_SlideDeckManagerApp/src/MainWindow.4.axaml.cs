@@ -95,6 +95,23 @@ public partial class MainWindow : Window
         Tabs.SelectedIndex = 0;
     }
 
+    /// <summary>Opens the room's main share in the file browser, connecting to it first.</summary>
+    private async void OpenShare_Click(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.Tag is not RoomVm room) return;
+        var dest = room.Config.PrimaryDestination;
+        var account = S.Config.AccountName;
+        var problem = await Task.Run(() => ShareConnector.Ensure(dest, account, CredentialStore.LoadPassword()));
+        if (problem is not null) { await Dlg.Info(this, "Couldn't open the share", problem, Dlg.Kind.Warning); return; }
+        Os.OpenFolder(SharePaths.Local(dest));
+    }
+
+    private async void CollectRoom_Click(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.Tag is not RoomVm room) return;
+        await new CollectWindow(room.Id).ShowDialog(this);
+    }
+
     private async void ExportCsv_Click(object? sender, RoutedEventArgs e)
     {
         var name = string.IsNullOrWhiteSpace(S.Config.EventName) ? "Slide decks" : S.Config.EventName;
@@ -233,7 +250,7 @@ public partial class MainWindow : Window
         if (_closeConfirmed) { base.OnClosing(e); return; }
 
         // Decks still waiting to send go next time the app is open; say so before closing.
-        var waiting = S.Decks.Count(d => d.Status is DeckStatus.Sending or DeckStatus.AwaitingRoom);
+        var waiting = S.Decks.Count(d => d.Status is DeckStatus.Sending or DeckStatus.Queued);
         if (waiting > 0)
         {
             e.Cancel = true;

@@ -46,6 +46,7 @@ public partial class MainWindow : Window
         StatusFilter.ItemsSource = Statuses;
         StatusFilter.SelectedIndex = 0;
         RoomCards.ItemsSource = S.Rooms;
+        RoomCards.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RoomVm>((_, _) => (Control)XamlClosure_2.Build_11(this));
         BuildRoomFilters();
 
         // Tooltips spell out the keyboard shortcut
@@ -116,7 +117,7 @@ public partial class MainWindow : Window
     {
         var sending = S.Decks.Count(d => d.Status == DeckStatus.Sending);
         var waiting = S.Decks.Count(d => d.Status == DeckStatus.Queued);
-        var needBackup = S.Decks.Count(d => d.Status == DeckStatus.Done && d.BackupPending);
+        var needBackup = S.Decks.Count(d => d.Status == DeckStatus.Sent && d.BackupPending);
 
         var parts = new List<string>();
         if (sending > 0) parts.Add($"Sending {sending}");
@@ -187,9 +188,9 @@ public partial class MainWindow : Window
         var status = (StatusFilter.SelectedItem as string) ?? "Unused";
         var statusOk = status switch
         {
-            "Unused" => d.Status != DeckStatus.Used && !d.IsUsed,
+            "Unused" => !d.IsUsed,
             "Used" => d.IsUsed,
-            "Added in room" => d.AddedInRoom && d.Status != DeckStatus.Used,
+            "Added in room" => d.AddedInRoom && !d.IsUsed,
             "All" => true,
             "Waiting" => d.Status is DeckStatus.Queued or DeckStatus.Sending,
             _ => d.Status.ToString() == status,

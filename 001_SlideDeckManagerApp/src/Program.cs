@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Avalonia;
-using SlideDeckManager.Core;
 using Sdm.Shared;
 
 namespace SlideDeckManager.App;

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Sdm.Shared;
-using SlideDeckManager.App.Controls;
 using SlideDeckManager.Models;
 using SlideDeckManager.Services;
 
@@ -345,7 +344,7 @@ public partial class SettingsWindow : Window
 
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
-        await new UpdateWindow(askWhenNone: true).ShowDialog(this);
+        await new UpdateWindow(checkNow: true).ShowDialog(this);
         ShowVersion();
     }
 
@@ -356,20 +355,4 @@ public partial class SettingsWindow : Window
         Tabs.SelectedIndex = tab;
         SaveError.Text = msg;
     }
-}
-
-/// <summary>One room's entries in the list on the left.</summary>
-public sealed class RoomListItem
-{
-    public RoomListItem(RoomConfig config)
-    {
-        Config = config;
-    }
-
-    public RoomConfig Config { get; }
-    /// <summary>
-    /// A placeholder is shown for rooms without a name, but Config.Name itself stays empty, so Save
-    /// still rejects it.
-    /// </summary>
-    public string Name => string.IsNullOrWhiteSpace(Config.Name) ? "Room name" : Config.Name;
 }

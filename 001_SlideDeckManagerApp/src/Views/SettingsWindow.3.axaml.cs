@@ -176,7 +176,7 @@ namespace SlideDeckManager.App.Views
 
             RoomsList = Named(new ListBox(), "RoomsList");
             RoomsList.SelectionChanged += RoomsList_SelectionChanged;
-            RoomsList.ItemTemplate = RoomItemTemplate();
+            RoomsList.ItemTemplate = RoomItemTemplate;
             NoRoomsHint = Named(new TextBlock
             {
                 Classes = { "muted" },
@@ -214,7 +214,7 @@ namespace SlideDeckManager.App.Views
             RoomAspect = Named(new ComboBox(), "RoomAspect");
             RoomBackup = Named(new TextBox(), "RoomBackup");
             RoomPlayback = Named(new ComboBox(), "RoomPlayback");
-            RoomPlayback.ItemTemplate = PlaybackItemTemplate();
+            RoomPlayback.ItemTemplate = PlaybackItemTemplate;
             RoomEnabled = Named(new CheckBox
             {
                 Content = "Room is in use (untick to stop sending to it)",
@@ -331,7 +331,7 @@ namespace SlideDeckManager.App.Views
 
             LargeFileMb = Named(new TextBox { Width = 120, HorizontalAlignment = HorizontalAlignment.Left }, "LargeFileMb");
             PdfSlideWidth = Named(new ComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left }, "PdfSlideWidth");
-            PdfSlideWidth.ItemTemplate = SlideWidthItemTemplate();
+            PdfSlideWidth.ItemTemplate = WidthItemTemplate;
 
             // backdrop card
             BackdropPreview = Named(new Image { Stretch = Stretch.UniformToFill }, "BackdropPreview");

@@ -95,7 +95,7 @@ public partial class SettingsWindow : Window
         string hex = _cfg.BackdropColourHex;
 
         BackdropPreview.Source = bg is null ? null : ImageLoader.Load(bg, 480);
-        BackdropFrame.Background = Models.UiBrushes.FromHex('#' + hex);
+        BackdropFrame.Background = (IBrush)Models.UiBrushes.FromHex('#' + hex);
         // Black is the default, so only a non-black colour or a picture counts as a backdrop that
         // Remove can clear.
         BackdropMode.Text = bg != null ? "Picture" : hex == "000000" ? "Black" : $"Colour #{hex}";
@@ -108,7 +108,7 @@ public partial class SettingsWindow : Window
         RemoveDesktopButton.IsEnabled = desktop != null;
         DesktopInfo.Text = desktop == null ? ""
             : Services.Imaging.Size(desktop) is var s && s != null
-                ? $"{s.Value.Width} × {s.Value.Height}, {Sdm.Shared.Protocol.FormatBytes(new FileInfo(desktop).Length)}"
+                ? $"{s.Value.w} × {s.Value.h}, {Sdm.Shared.Protocol.FormatBytes(new FileInfo(desktop).Length)}"
                 : "";
     }
 
@@ -239,7 +239,7 @@ public partial class SettingsWindow : Window
                 Margin = new Avalonia.Thickness(0, 0, 8, 8),
                 Padding = new Avalonia.Thickness(0),
                 BorderThickness = new Avalonia.Thickness(1),
-                Background = Models.UiBrushes.FromHex(hex),
+                Background = (IBrush)Models.UiBrushes.FromHex(hex),
                 BorderBrush = (IBrush)this.FindResource("BorderBrush")!,
                 Tag = hex,
             };

@@ -101,10 +101,10 @@ namespace SlideDeckManager.App.Views
             // Only machines known to be offline (Online == false) are listed as skipped. An
             // unknown state (null) isn't counted here.
             var offline = machines.Where(m => m.Target.Online == false).ToList();
-            // Counts decks for the chosen rooms that are asked to send or failed, so the summary
+            // Counts decks for the chosen rooms that are sent or waiting to send, so the summary
             // can say they go back to not sent.
             var deckCount = S.Decks.Count(d => d.RoomId != null && chosen.Any(r => r.Vm.Id == d.RoomId) &&
-                                               d.Status is DeckStatus.AskedToSend or DeckStatus.Failed);
+                                               d.Status is DeckStatus.Queued or DeckStatus.Sent);
 
             var lines = new List<string>
             {

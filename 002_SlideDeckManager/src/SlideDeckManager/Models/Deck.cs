@@ -31,6 +31,9 @@ public sealed partial class Deck : INotifyPropertyChanged
         => AddedInRoom ? "Added in the room" + (string.IsNullOrEmpty(AddedDetail) ? "" : " (" + AddedDetail + ")")
                          + ", not checked in the preview room" : "";
     public bool AddedVisibility => AddedInRoom;
+    /// <summary>Marked as used on a room machine (see UsedSyncService).</summary>
+    public bool IsUsed => UsedAt.HasValue;
+    public bool UsedVisibility => IsUsed;
     public bool SentAsFolder { get; set; }  // sent as individual PNG slides
     public bool InfoPending { get; set; }
     string _mediaInfo = "";

@@ -6,7 +6,7 @@ namespace SlideDeckManager.Models;
 public sealed class FoundRoom
 {
     public RoomAnnouncement A { get; init; } = new();
-    public RoomConfig? Existing { get; init; }
+    public RoomConfig? Existing { get; set; }
     /// <summary>A backup that announced itself on its own, waiting for its main machine.</summary>
     public RoomAnnouncement? Partner { get; init; }
 

@@ -3,7 +3,7 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Streams;
 using SlideDeckManager.Services;
-using SlideDeckManager.Sdm.Shared;
+using Sdm.Shared;
 
 namespace SlideDeckManager.Platform;
 

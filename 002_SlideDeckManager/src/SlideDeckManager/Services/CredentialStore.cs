@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using SlideDeckManager.Diagnostics;
 using SlideDeckManager.Platform;
 namespace SlideDeckManager.Services;
 

@@ -163,7 +163,7 @@ public sealed class Database
                     SourcePath = S("source_path"), LibraryPath = S("library_path"), Kind = S("kind"),
                     SizeBytes = r["size_bytes"] is long n ? n : 0,
                     RoomId = r["room_id"] as string,
-                    Status = Enum.TryParse<DeckStatus>(S("status"), out var st) ? st : DeckStatus.NotChecked,
+                    Status = Enum.TryParse<DeckStatus>(S("status"), out var st) ? st : DeckStatus.New,
                     Note = S("note"), CheckedBy = r["checked_by"] as string, CheckedAt = PD(r["checked_at"]),
                     ImportedAt = PD(r["imported_at"]) ?? DateTime.Now, SentName = r["sent_name"] as string,
                     SentAt = PD(r["sent_at"]), SentTargets = r["sent_targets"] as string,

@@ -51,7 +51,7 @@ public static class Imaging
 
     /// <summary>JPEG without an alpha channel — otherwise the
     /// transparent areas are filled with black by the encoder.</summary>
-    public static void SaveJpeg(SKBitmap bmp, string path, int quality)
+    public static void SaveJpeg(SKBitmap bmp, string path, int quality = 92)
     {
         // Drawing over white on an opaque bitmap turns transparent areas white before encoding.
         using var opaque = new SKBitmap(bmp.Width, bmp.Height,

@@ -275,7 +275,7 @@ public sealed class PreviewService : IDisposable
         try
         {
             Os.KeynoteExport(keyPath, pdf, true);
-            (int count, double aspect) = Imaging.RenderPdfPages(pdf, dir, width: 400);
+            (int count, double aspect) = Imaging.RenderPdfPages(pdf, dir, limit: 400);
             r.SlideCount = count;
             r.Aspect = aspect;
         }

@@ -45,7 +45,7 @@ public sealed class RoomAddedService
                 // Files that already match a deck sent, in flight, or already taken in from the
                 // room for this room are skipped, so our own sends are never re-imported. Names
                 // are compared case-insensitively.
-                if (_s.Decks.Any(d => d.RoomId == cfg.Id && !d.SentAsFolder && string.Equals(d.SentName, f.Name, StringComparison.OrdinalIgnoreCase) && (d.Status is DeckStatus.Sent or DeckStatus.Receiving or DeckStatus.Sending || d.AddedInRoom))) continue;
+                if (_s.Decks.Any(d => d.RoomId == cfg.Id && !d.SentAsFolder && string.Equals(d.SentName, f.Name, StringComparison.OrdinalIgnoreCase) && (d.Status is DeckStatus.Sent or DeckStatus.Queued or DeckStatus.Sending || d.AddedInRoom))) continue;
 
                 _busy.Add(key);
                 try { await ImportAsync(cfg, f, folder, fromBackup); _failedAt.Remove(key); }

@@ -39,7 +39,7 @@ public sealed class RoomMonitor
         if (main != null && main != vm.MainRefreshHandled) { vm.MainRefreshHandled = main; any = true; }
         var back = vm.BackupClient?.RefreshRequestedAt;
         if (back != null && back != vm.BackupRefreshHandled) { vm.BackupRefreshHandled = back; any = true; }
-        if (any) _ = _s.Sync.SyncRoomAsync(vm, force: true);
+        if (any) _ = _s.Sync.SyncRoomAsync(vm, requestedFromRoom: true);
     }
 
     async Task CheckAsync(RoomVm vm, bool forceListing)

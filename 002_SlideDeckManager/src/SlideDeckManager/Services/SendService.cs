@@ -319,7 +319,7 @@ public sealed class SendService
         bool asFolder = deck.SentAsFolder;
         string account = _s.Config.AccountName, password = CredentialStore.LoadPassword();
         var problems = new List<string>();
-        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Key)).Select(d => (d.Key, SharePaths.Local(d.Value))))
+        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
         {
             string folder = dest;
             if (!await IsReachableAsync(folder))
@@ -367,8 +367,8 @@ public sealed class SendService
         deck.SentTargets = null;
         deck.SentAt = null;
         deck.BackupPending = false;
-        // The deck goes back to checked if it had been checked before, otherwise to pending.
-        deck.Status = deck.CheckedAt is null ? DeckStatus.Pending : DeckStatus.Checked;
+        // The deck goes back to checked if it had been checked before, otherwise to new.
+        deck.Status = deck.CheckedAt is null ? DeckStatus.New : DeckStatus.Checked;
         _s.Save(deck);
         _s.Log("Pulled back", deck, $"Moved {(asFolder ? "folder " : "")}{name} to _withdrawn on {room.Name}" + (problems.Count > 0 ? $" ({string.Join("; ", problems)})" : ""));
         return null;
@@ -482,7 +482,7 @@ public sealed class SendService
         string[] targets = (deck.SentTargets ?? "primary").Split(',', StringSplitOptions.RemoveEmptyEntries);
         string account = _s.Config.AccountName, password = CredentialStore.LoadPassword();
         bool allDone = true;
-        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Key)).Select(d => (d.Key, SharePaths.Local(d.Value))))
+        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
         {
             string folder = dest;
             if (!await IsReachableAsync(folder)) { allDone = false; continue; }

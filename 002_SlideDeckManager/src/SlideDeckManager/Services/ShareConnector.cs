@@ -1,4 +1,3 @@
-using SlideDeckManager.Diagnostics;
 using SlideDeckManager.Platform;
 namespace SlideDeckManager.Services;
 

@@ -184,7 +184,7 @@ public static class ShareFiles
     /// A partly-arrived file has the .sdmpart name, so polling hides it; and a failed
     /// or interrupted copy leaves no file at all under the real name — what gets polled
     /// or opened.
-    public static void CopySafely(string source, string folder, string finalName, IProgress<double>? progress)
+    public static void CopySafely(string source, string folder, string finalName, IProgress<double>? progress = null)
     {
         var tempPath = Path.Combine(folder, finalName + ".sdmpart");
         var finalPath = Path.Combine(folder, finalName);

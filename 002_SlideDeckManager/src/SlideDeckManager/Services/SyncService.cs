@@ -123,7 +123,7 @@ public sealed class SyncService
         // is still an extra.
         bool Used(RoomFile f) => f.AddedInRoom || _s.Decks.Any(d => d.RoomId == cfg.Id && d.SentAsFolder == f.IsFolder &&
             string.Equals(d.SentName, f.Name, StringComparison.OrdinalIgnoreCase) &&
-            d.Status is DeckStatus.Sent or DeckStatus.Pending or DeckStatus.Error);
+            d.Status is DeckStatus.Sent or DeckStatus.Queued or DeckStatus.Sending);
     }
 
     /// <summary>Moves each extra into _removed on its machine; failures are reported.</summary>
@@ -181,7 +181,7 @@ public sealed class SyncService
             Operator = _s.OperatorName,
             Actions = actions,
             Decks = _s.Decks.Where(d => d.RoomId == cfg.Id && d.SentName != null &&
-                                         d.Status is DeckStatus.Sent or DeckStatus.Pending or DeckStatus.Error).Select(d => new ManifestDeck
+                                         d.Status is DeckStatus.Sent or DeckStatus.Queued or DeckStatus.Sending).Select(d => new ManifestDeck
             {
                 Name = d.SentName!, IsFolder = d.SentAsFolder,
                 Size = d.SentAsFolder ? 0 : d.SizeOnRoomPc,

@@ -137,9 +137,9 @@ public sealed class WipeService(AppState s)
             d.BackupPending = false;
             d.UsedAt = null;
             d.UsedOnBackup = d.UsedOnMain = null;
-            // A deck that has never been checked goes back to Ready. One that was checked goes
-            // back to NotSent.
-            if (d.Status == DeckStatus.Sent) d.Status = d.CheckedAt == null ? DeckStatus.Ready : DeckStatus.NotSent;
+            // A deck that has never been checked goes back to New. One that was checked goes
+            // back to Checked.
+            if (d.Status == DeckStatus.Sent) d.Status = d.CheckedAt == null ? DeckStatus.New : DeckStatus.Checked;
             d.ChangedDisplay();
             s.Save(d);
         }
