@@ -1,3 +1,4 @@
+using SlideDeckManager.Models;
 using SlideDeckManager.Platform;
 using SlideDeckManager.Services;
 
@@ -26,6 +27,39 @@ public abstract class TempHome : IDisposable
     protected AppState S => _state ??= new AppState();
 
     protected string Folder(string name) => Directory.CreateDirectory(Path.Combine(Home, name)).FullName;
+
+    /// <summary>A speaker's file, made in the test.</summary>
+    protected string File(string name, string content = "deck")
+    {
+        var path = Path.Combine(Folder("usb"), name);
+        System.IO.File.WriteAllText(path, content);
+        return path;
+    }
+
+    /// <summary>A room added as Settings saves it; its path is a local folder.</summary>
+    protected RoomConfig AddRoom(string name, Action<RoomConfig>? set = null)
+    {
+        var cfg = S.Config.Clone();
+        var room = new RoomConfig { Name = name, Path = Folder("rooms/" + name) };
+        set?.Invoke(room);
+        cfg.Rooms.Add(room);
+        S.ApplyConfig(cfg);
+        return S.Config.Room(room.Id)!;
+    }
+
+    /// <summary>Imports one file into a room and waits for its preview.</summary>
+    protected async Task<Deck> Import(string path, RoomConfig room)
+    {
+        var deck = (await S.ImportAsync([path], room.Id)).Single();
+        await Until(() => deck.PreviewState is not ("Pending" or "Working"));
+        return deck;
+    }
+
+    protected static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(50))
+            if (DateTime.Now > end) throw new TimeoutException();
+    }
 
     public void Dispose()
     {
