@@ -45,7 +45,7 @@ public partial class SettingsWindow : Window
         BuildSwatches();
         LoadAll();
         Tabs.SelectedIndex = 0;
-        if (!openRooms && _cfg.Rooms.Count > 0) Tabs.SelectedIndex = 0;
+        if (!openRooms && _cfg.Rooms.Count > 0) Tabs.SelectedIndex = 1;
     }
 
     private void LoadAll()
