@@ -118,7 +118,7 @@ public sealed class SyncService
                 "Asked for from the room. " + (lines.Count == 0 ? "Everything matches." : string.Join(" ", lines)), null);
         return lines;
 
-        // A file counts as used when it was added in the room or matches a Sent, Pending or Error
+        // A file counts as used when it was added in the room or matches a Sent, Queued or Sending
         // deck by name (case ignored) and by folder-or-file kind; a name match of the wrong kind
         // is still an extra.
         bool Used(RoomFile f) => f.AddedInRoom || _s.Decks.Any(d => d.RoomId == cfg.Id && d.SentAsFolder == f.IsFolder &&
