@@ -21,6 +21,7 @@ public abstract class TempHome : IDisposable
         Environment.SetEnvironmentVariable("HOME", Home);
         IPlatform.Current = OperatingSystem.IsWindows() ? new WindowsPlatform() : new MacPlatform();
         Ui.Post = _ => { };
+        Ui.Invoke = a => a();
     }
 
     /// <summary>The program's state, made on first use.</summary>
