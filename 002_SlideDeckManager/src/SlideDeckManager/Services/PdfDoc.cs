@@ -12,7 +12,6 @@ namespace SlideDeckManager.Services;
 public sealed class PdfDoc : IDisposable
 {
     private readonly FileStream _stream;
-    private readonly Dictionary<int, (double Width, double Height)> _sizes = new();
 
     private PdfDoc(FileStream stream)
     {
@@ -32,10 +31,9 @@ public sealed class PdfDoc : IDisposable
 
     public (double Width, double Height) PageSize(int index)
     {
-        if (_sizes.TryGetValue(index, out var size)) return size;
         _stream.Position = 0;
-        var s = Conversion.GetPageSize(_stream, true, index);
-        return _sizes[index] = (s.Width, s.Height);
+        var s = Conversion.GetPageSize(_stream, (Index)index, true);
+        return (s.Width, s.Height);
     }
 
     /// <summary>The page at exactly width × height, on white.</summary>
