@@ -56,10 +56,14 @@ public abstract class TempHome : IDisposable
         return deck;
     }
 
-    protected static async Task Until(Func<bool> done, int seconds = 30)
+    /// <summary>Waits for a state; the send pump is kicked twice a second, as the app's timer would.</summary>
+    protected async Task Until(Func<bool> done, int seconds = 30)
     {
-        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(50))
+        for (var (end, n) = (DateTime.Now.AddSeconds(seconds), 0); !done(); await Task.Delay(50))
+        {
             if (DateTime.Now > end) throw new TimeoutException();
+            if (++n % 10 == 0) _state?.Sender.Kick();
+        }
     }
 
     public void Dispose()
