@@ -13,12 +13,13 @@ namespace SlideDeckManager.Tests;
 public abstract class TempHome : IDisposable
 {
     protected readonly string Home = Directory.CreateTempSubdirectory("sdm-test-").FullName;
-    readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
+    readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME"), _oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
     AppState? _state;
 
     protected TempHome()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("TMPDIR", Home);
         IPlatform.Current = OperatingSystem.IsWindows() ? new WindowsPlatform() : new MacPlatform();
         Ui.Post = _ => { };
         Ui.Invoke = a => a();
@@ -52,7 +53,7 @@ public abstract class TempHome : IDisposable
     protected async Task<Deck> Import(string path, RoomConfig room)
     {
         var deck = (await S.ImportAsync([path], room.Id)).Single();
-        await Until(() => deck.PreviewState is not ("Pending" or "Working"));
+        await PreviewsDone(S);
         return deck;
     }
 
@@ -66,10 +67,17 @@ public abstract class TempHome : IDisposable
         }
     }
 
+    /// <summary>Waits until no deck's preview is waiting or being made.</summary>
+    protected Task PreviewsDone(AppState s) => Until(() => s.Decks.All(d => d.PreviewState is not ("Pending" or "Working")));
+
     public void Dispose()
     {
         _state?.Shutdown();
+        // What a test leaves running (timers, a preview thread) stays off any window's thread.
+        Ui.Post = _ => { };
+        Ui.Invoke = a => a();
         Environment.SetEnvironmentVariable("HOME", _oldHome);
+        Environment.SetEnvironmentVariable("TMPDIR", _oldTemp);
         try { Directory.Delete(Home, true); } catch { }
     }
 }

@@ -21,6 +21,7 @@ public class WindowTests : TempHome
     AppState Start()
     {
         App.App.StartForPreview();
+        Ui.Post = _ => { };   // timers stay quiet, as in every test
         var cfg = App.App.State.Config.Clone();
         cfg.TutorialDone = true;
         cfg.Rooms.Add(new RoomConfig { Name = "Hall A", Path = Folder("rooms/Hall A") });
@@ -56,6 +57,7 @@ public class WindowTests : TempHome
         w.SearchBox.Text = "wait";
         Assert.Equal(["waiting.txt"], Shown("All"));
         Assert.Equal("1 of 4 decks", w.CountText.Text);
+        await PreviewsDone(s);
         s.Shutdown();
     }
 
@@ -81,6 +83,7 @@ public class WindowTests : TempHome
         var lines = System.IO.File.ReadAllLines(report);
         Assert.Contains(lines, l => l.StartsWith("\"Hall A\",\"talk.pptx\",\"PPTX\"") && l.Contains("\"As sent\",\"talk.pptx\""));
         Assert.Contains(lines, l => l.StartsWith("\"Hall A\",\"stray.mp4\"") && l.Contains("\"Not sent from the preview room\""));
+        await PreviewsDone(s);
         s.Shutdown();
     }
 }
