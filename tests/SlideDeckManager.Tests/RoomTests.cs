@@ -54,9 +54,8 @@ public class RoomTests : TempHome
         Assert.Equal("Sent · backup waiting", deck.StatusText);
 
         System.IO.File.Delete(blocked);
-        await S.Sender.PumpAsync();
+        await Until(() => !deck.BackupPending);
 
-        Assert.False(deck.BackupPending);
         Assert.True(System.IO.File.Exists(Path.Combine(blocked, "Decks", "talk.pptx")));
         Assert.Equal("primary,backup", deck.SentTargets);
     }
