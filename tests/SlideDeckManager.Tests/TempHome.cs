@@ -7,7 +7,7 @@ using SlideDeckManager.Services;
 namespace SlideDeckManager.Tests;
 
 /// <summary>
-/// Each test gets its own HOME, so config.json and the library start empty, and the platform
+/// Each test gets its own HOME and temp folder, so config.json and the library start empty, and the platform
 /// the program picks (App.WireCore). Timers stay quiet: tests drive the services themselves.
 /// </summary>
 public abstract class TempHome : IDisposable
