@@ -22,8 +22,8 @@ public partial class MainWindow : Window
             DetailsPanel.IsVisible = false;
             NoSelectionText.IsVisible = false;
             BulkPanel.IsVisible = true;
-            ShowPreview(shown);
             _lastPreviewed = shown;
+            ShowPreview(shown);
             RefreshBulk();
             return;
         }

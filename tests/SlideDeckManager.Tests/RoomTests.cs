@@ -52,12 +52,15 @@ public class RoomTests : TempHome
         await Until(() => deck.Status == DeckStatus.Sent);
         await Until(() => S.LogEntries.Any(e => e.Action == "Backup send failed"));
         Assert.Equal("Sent · backup waiting", deck.StatusText);
+        var badgeTold = false;
+        deck.PropertyChanged += (_, e) => badgeTold |= e.PropertyName == nameof(Deck.StatusText);
 
         System.IO.File.Delete(blocked);
         await Until(() => !deck.BackupPending);
 
         Assert.True(System.IO.File.Exists(Path.Combine(blocked, "Decks", "talk.pptx")));
         Assert.Equal("primary,backup", deck.SentTargets);
+        Assert.True(badgeTold);
     }
 
     [Fact]
@@ -255,5 +258,7 @@ public class RoomTests : TempHome
             Assert.Null(DeckInfo.Read(folder, bad));
             DeckInfo.Delete(folder, bad);
         }
+        DeckInfo.Write(folder, new DeckInfo { Name = "Q&A...pptx" });
+        Assert.NotNull(DeckInfo.Read(folder, "Q&A...pptx"));
     }
 }

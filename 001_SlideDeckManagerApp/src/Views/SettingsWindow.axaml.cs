@@ -37,7 +37,7 @@ public partial class SettingsWindow : Window
         LibraryLabel.Text = $"Library folder on {IPlatform.Current.ThisComputer}";
         AccountHelp.Text =
             "One account is used for every room. Use the same name and password when running the Room Client setup. " +
-            $"The password is kept in {(OperatingSystem.IsMacOS() ? "the macOS Keychain" : "Windows Credential Manager")}, not in settings files.";
+            $"The password is kept in {(OperatingSystem.IsWindows() ? "Windows Credential Manager" : "the macOS Keychain")}, not in settings files.";
 
         foreach (var box in new[] { RoomName, RoomPath, RoomBackup })
             box.TextChanged += (_, _) => RoomField_Changed();

@@ -27,9 +27,9 @@ public sealed class DeckInfo
     public string? AddedOn { get; set; }
     public DateTime? AddedAt { get; set; }
 
-    /// <summary>A bare name: no folders, nothing rooted, no "..".</summary>
+    /// <summary>A bare name: not "." or "..", no folders, nothing rooted.</summary>
     internal static bool IsPlainName(string name) =>
-        name.Length > 0 && name != "." && !name.Contains("..") && name.IndexOfAny(['/', '\\']) < 0 && !Path.IsPathRooted(name);
+        name.Length > 0 && name is not ("." or "..") && name.IndexOfAny(['/', '\\']) < 0 && !Path.IsPathRooted(name);
 
     static string? PathIn(string folder, string deckName) =>
         IsPlainName(deckName) ? Path.Combine(folder, ".sdm", Folder, deckName + ".json") : null;

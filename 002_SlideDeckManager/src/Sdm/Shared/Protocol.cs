@@ -10,8 +10,8 @@ namespace Sdm.Shared;
 /// <summary>
 /// What the program and the Room Clients agree on: the JSON of the shared files, share paths,
 /// the decks-folder listing, and the network side (UDP discovery, HTTP status, the SMB port as
-/// "machine on"). Ports and discovery targets are settings, each with an SDM_* environment
-/// override, so tries and tests stay on this machine.
+/// "machine on"). The ports the program talks to and the machines its discovery probe goes to
+/// are settings, each with an SDM_* environment override.
 /// </summary>
 public static class Protocol
 {

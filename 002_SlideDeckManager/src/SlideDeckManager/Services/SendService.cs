@@ -425,6 +425,7 @@ public sealed class SendService
             });
             deck.SentTargets = "primary,backup";
             deck.BackupPending = false;
+            deck.ChangedDisplay();
             _s.Save(deck);
             _s.Log("Sent to backup", deck, $"Copied {name} to the backup PC" + (archived.Count > 0 ? $"; moved {string.Join(", ", archived)} to _old" : ""));
         }
