@@ -50,7 +50,7 @@ public class DeckTests : TempHome
     [Fact]
     public async Task RenameChecksTheNameAndCanGoBackToTheSpeakersName()
     {
-        foreach (var bad in new[] { "", "CON", "a/b", "_old", ".hidden", "ends.", "x.sdmpart", new string('x', 121) })
+        foreach (var bad in new[] { "", "CON", "a/b", "Q: what", "_old", ".hidden", "ends.", "x.sdmpart", new string('x', 121) })
             Assert.NotNull(AppState.ValidateDeckName(bad));
         var deck = await Import(File("talk.pptx"), AddRoom("Hall A"));
 

@@ -108,9 +108,20 @@ public class PreviewTests : TempHome
         var slides = Directory.GetFiles(Path.Combine(room.Path, "talk"), "*.png").Order().ToList();
         Assert.Equal(["Slide_001.png", "Slide_002.png"], slides.Select(Path.GetFileName));
         Assert.All(slides, s => Assert.Equal((1920, 1080), Imaging.Size(s)));
-        var made = System.IO.File.GetLastWriteTimeUtc(Path.Combine(PreviewService.SlideImagesFolder(deck), "Slide_001.png"));
+        DateTime Made() => System.IO.File.GetLastWriteTimeUtc(Path.Combine(PreviewService.SlideImagesFolder(deck), "Slide_001.png"));
+        var made = Made();
         await S.Preview.RenderSlideImagesAsync(deck);
-        Assert.Equal(made, System.IO.File.GetLastWriteTimeUtc(Path.Combine(PreviewService.SlideImagesFolder(deck), "Slide_001.png")));
+        Assert.Equal(made, Made());
+
+        // New backdrop pixels under the same file name make new slide pictures.
+        var backdrop = Path.Combine(Folder("usb"), "backdrop.png");
+        using (var bmp = new SKBitmap(16, 9)) Imaging.SavePng(bmp, backdrop);
+        S.Config.BackdropImage = backdrop;
+        await S.Preview.RenderSlideImagesAsync(deck);
+        made = Made();
+        using (var bmp = new SKBitmap(32, 18)) Imaging.SavePng(bmp, backdrop);
+        await S.Preview.RenderSlideImagesAsync(deck);
+        Assert.NotEqual(made, Made());
     }
 
     [Fact]

@@ -111,6 +111,15 @@ public class RoomTests : TempHome
         await Until(() => deck.Status == DeckStatus.Sent);
         Assert.Equal(["Opening.pptx"], Directory.GetFiles(b.Path).Select(Path.GetFileName));
         Assert.True(System.IO.File.Exists(Path.Combine(b.Path, "_withdrawn", "talk.pptx")));
+
+        // Queued for a resend that waits, then moved: the copy on show in the old room comes back too.
+        var cfg = S.Config.Clone();
+        cfg.Room(b.Id)!.Enabled = false;
+        S.ApplyConfig(cfg);
+        S.QueueSend(deck);
+        Assert.Null(await S.MoveToRoomAsync(deck, a.Id));
+        await Until(() => deck.Status == DeckStatus.Sent);
+        Assert.Empty(Directory.GetFiles(b.Path));
     }
 
     [Fact]
@@ -227,8 +236,9 @@ public class RoomTests : TempHome
         var folder = Folder("room");
         foreach (var name in new[] { "talk.pptx", "~$talk.pptx", ".DS_Store", "Thumbs.db", "desktop.ini", "next.pptx.sdmpart" })
             System.IO.File.WriteAllText(Path.Combine(folder, name), "12345");
-        foreach (var name in new[] { ".sdm", "_old", "_withdrawn", "_removed", "slides/inner" })
+        foreach (var name in new[] { ".sdm", "_old", "_withdrawn", "_removed", "slides/inner", "slides/.cache" })
             Directory.CreateDirectory(Path.Combine(folder, name));
+        System.IO.File.WriteAllText(Path.Combine(folder, "slides", ".cache", "big.bin"), "123456");
         System.IO.File.WriteAllText(Path.Combine(folder, "slides", "Slide_001.png"), "123");
         System.IO.File.WriteAllText(Path.Combine(folder, "slides", "inner", "Slide_002.png"), "1234");
 

@@ -79,6 +79,14 @@ public static class Protocol
         || f.Name.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)
         || (OperatingSystem.IsWindows() && (f.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0);
 
+    /// <summary>Whether a file inside a deck folder sits in a skipped folder (e.g. a dot-named cache).</summary>
+    static bool InSkippedFolder(FileInfo f, DirectoryInfo deck)
+    {
+        for (var d = f.Directory; d != null && d.FullName != deck.FullName; d = d.Parent)
+            if (Skipped(d)) return true;
+        return false;
+    }
+
     /// <summary>
     /// The decks in a folder, top level only, sorted by name: files, and folders of slides with
     /// their file count and total size. Used marks and added-in-room marks come from .sdm.
@@ -96,7 +104,7 @@ public static class Protocol
                 var f = new RoomFile { Name = entry.Name, ModifiedUtc = entry.LastWriteTimeUtc };
                 if (entry is DirectoryInfo dir)
                 {
-                    var inside = dir.EnumerateFiles("*", SearchOption.AllDirectories).Where(i => !Skipped(i)).ToList();
+                    var inside = dir.EnumerateFiles("*", SearchOption.AllDirectories).Where(i => !Skipped(i) && !InSkippedFolder(i, dir)).ToList();
                     f.IsFolder = true;
                     f.FileCount = inside.Count;
                     f.Size = inside.Sum(i => i.Length);

@@ -52,10 +52,10 @@ namespace SlideDeckManager.Models
             {
                 var p = BackdropIfPresent;
                 // With no backdrop file, a black or unset colour stamps as "none" and any other
-                // colour as "colour-RRGGBB". With a file present, only its file name is used, so
-                // new pixels under the same name give the same stamp.
+                // colour as "colour-RRGGBB". With a file present, its name and last write time are
+                // used, so new pixels under the same name give a new stamp.
                 if (p == null) return BackdropColourHex == "000000" ? "none" : "colour-" + BackdropColourHex;
-                return System.IO.Path.GetFileName(p);
+                return System.IO.Path.GetFileName(p) + "@" + System.IO.File.GetLastWriteTimeUtc(p).Ticks;
             }
         }
 

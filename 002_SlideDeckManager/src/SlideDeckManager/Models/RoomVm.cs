@@ -51,10 +51,10 @@ public sealed class RoomVm : INotifyPropertyChanged
                 if (mainPpt is { } m && backupPpt is { } b && m != b)
                     problems.Add(b ? "it has PowerPoint but the main machine doesn't (it gets PNG slides like the main)" : "it has no PowerPoint but gets PowerPoint files like the main");
             }
-            // Only flagged when the client reported a total size; a zero total or zero free means
-            // disk space wasn't reported, not that the disk is full. The threshold is 5 GiB (5 ×
-            // 1024³ bytes), the same as LowSpace.
-            if (c.FreeBytes > 0 && c.TotalBytes > 0 && c.FreeBytes < 5L * 1024 * 1024 * 1024) problems.Add($"only {Sdm.Shared.Protocol.FormatBytes(c.FreeBytes)} free");
+            // Only flagged when the client reported a total size; a zero total means disk space
+            // wasn't reported, while zero free with a total is a full disk. The threshold is 5 GiB
+            // (5 × 1024³ bytes), the same as LowSpace.
+            if (c.TotalBytes > 0 && c.FreeBytes < 5L * 1024 * 1024 * 1024) problems.Add($"only {Sdm.Shared.Protocol.FormatBytes(c.FreeBytes)} free");
             return problems.Count > 0 ? "Backup machine: " + string.Join("; ", problems) + "." : "";
         }
     }
@@ -138,6 +138,7 @@ public sealed class RoomVm : INotifyPropertyChanged
         // The playback texts depend on Config.Playback, so they are raised along with the name and
         // paths.
         Raise(nameof(Name)); Raise(nameof(Brush)); Raise(nameof(PathText)); Raise(nameof(PlaybackText)); Raise(nameof(PlaybackBrush));
+        Raise(nameof(ClientText));
         RaiseBackup();
     }
     public string Id => Config.Id;

@@ -83,9 +83,8 @@ internal static class WinShares
             // what we've got, so the call reflects the CURRENT login details.
             WNetCancelConnection2(root, 0, true);
             code = WNetAddConnection2(nr, password ?? "", username, 0);
-            // Getting 1219 again is treated as success, since a connection to the share is then in
-            // place.
-            if (code == 1219) code = 0; // something raced us and left a good connection
+            // Getting 1219 again means another connection to the server, under other credentials,
+            // is still in place, so this share isn't connected with ours: that is a failure.
         }
 
         // 85 ("already assigned") also counts as connected. Only successful connects are
@@ -127,6 +126,7 @@ internal static class WinShares
             1331 => $"{root}: the account is disabled.",
             1909 => $"{root}: the account is locked out.",
             1203 or 1222 => $"{root}: no network path. Is the room PC on and connected?",
+            1219 => $"{root}: this computer is already connected to the room PC under another account. Disconnect that connection and try again.",
             _ => $"{root}: Windows error {code} when connecting.",
         };
     }

@@ -176,11 +176,11 @@ public sealed class KeynoteService
                         if (File.Exists(Conversion.ResultPath(root, id)))
                         {
                             // The result file may still be in the middle of being written; read or
-                            // parse errors just retry on the next poll.
+                            // parse errors retry on the next poll, within the time limits below.
                             try { fin = Conversion.ReadJson<ConversionResult>(Conversion.ResultPath(root, id)); }
                             catch (IOException) { }
                             catch (System.Text.Json.JsonException) { }
-                            continue;
+                            if (fin is not null) continue;
                         }
                         var waited = DateTime.UtcNow - started;
                         // The pickup limit applies only until a working marker appears; after that

@@ -416,11 +416,11 @@ public static class ShareFiles
         }
         foreach (var dir in root.EnumerateDirectories().Where(d => !Skip(d, true)))
         {
-            // A folder deck's size and count use the same skip rules as the copy, so they match
-            // what was actually collected.
-            var inside = dir.EnumerateFiles("*", SearchOption.AllDirectories)
-                            .Where(f => !Skip(f, false))
-                            .ToList();
+            // A folder deck's size and count are taken from the files the walk copied, so they
+            // match what was actually collected.
+            var inside = files.Where(f => f.Relative.StartsWith(dir.Name + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                              .Select(f => f.File)
+                              .ToList();
             items.Add(new CollectedItem
             {
                 RelativePath = dir.Name + Path.DirectorySeparatorChar,

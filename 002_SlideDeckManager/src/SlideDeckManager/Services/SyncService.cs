@@ -155,7 +155,7 @@ public sealed class SyncService
             errors.AddRange(failed);
             // A move counts as done when no error line starts with its label, since each error
             // line begins with "Label: ".
-            var done = items.Where(x => !failed.Any(f => f.StartsWith(x.Label))).ToList();
+            var done = items.Where(x => !failed.Any(f => f.StartsWith(x.Label + ": "))).ToList();
             if (done.Count > 0)
                 _s.Log("Removed from room", room.Name, "",
                     $"Moved to _removed on the {(g.Key.Backup ? "backup" : room.HasBackup ? "main" : "room")} machine: {string.Join(", ", done.Select(x => x.File.Name))}", null);
