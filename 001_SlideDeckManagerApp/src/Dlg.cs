@@ -139,8 +139,16 @@ public static class Dlg
         }
         okBtn.Click += (_, _) => Submit();
         win.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
-        // Unlike Show, this passes the owner straight to ShowDialog, even when it is null.
-        await win.ShowDialog(owner);
+        // Without an owner the dialog can't be modal, so it shows non-modally and the answer is
+        // awaited until the window closes.
+        if (owner is null)
+        {
+            var closed = new TaskCompletionSource();
+            win.Closed += (_, _) => closed.TrySetResult();
+            win.Show();
+            await closed.Task;
+        }
+        else await win.ShowDialog(owner);
         return result;
     }
 }

@@ -157,6 +157,7 @@ public partial class MainWindow : Window
         var hasSlides = _slides.Count > 0;
         // With a single slide the strip and the arrows add nothing, so they stay hidden.
         ThumbStrip.IsVisible = _slides.Count > 1;
+        (BigImage.Source as IDisposable)?.Dispose();
         BigImage.Source = null;
         PrevSlide.IsVisible = NextSlide.IsVisible = _slides.Count > 1;
         SlideLabelBorder.IsVisible = hasSlides;

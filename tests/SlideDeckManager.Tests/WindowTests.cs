@@ -62,6 +62,17 @@ public class WindowTests : TempHome
     }
 
     [AvaloniaFact]
+    public void SettingsOpenOnTheEventTabOnceRoomsExistUnlessTheRoomsAreAskedFor()
+    {
+        var s = Start();
+        int Tab(bool rooms) => new SettingsWindow(s.Config.Clone(), rooms).FindControl<TabControl>("Tabs")!.SelectedIndex;
+
+        Assert.Equal(1, Tab(false));
+        Assert.Equal(0, Tab(true));
+        s.Shutdown();
+    }
+
+    [AvaloniaFact]
     public async Task CollectCopiesTheRoomAndReportsWhatWasSentFromHere()
     {
         var s = Start();
@@ -70,6 +81,9 @@ public class WindowTests : TempHome
         s.QueueSend(deck);
         await Until(() => deck.Status == DeckStatus.Sent);
         System.IO.File.WriteAllText(Path.Combine(room.Path, "stray.mp4"), "video");
+        Directory.CreateDirectory(Path.Combine(room.Path, "slides", ".cache"));
+        System.IO.File.WriteAllText(Path.Combine(room.Path, "slides", "Slide_001.png"), "png");
+        System.IO.File.WriteAllText(Path.Combine(room.Path, "slides", ".cache", "big.bin"), "not collected");
         var dest = Path.Combine(Home, "collected");
         var w = new CollectWindow(room.Id);
         w.Show();
@@ -83,6 +97,7 @@ public class WindowTests : TempHome
         var lines = System.IO.File.ReadAllLines(report);
         Assert.Contains(lines, l => l.StartsWith("\"Hall A\",\"talk.pptx\",\"PPTX\"") && l.Contains("\"As sent\",\"talk.pptx\""));
         Assert.Contains(lines, l => l.StartsWith("\"Hall A\",\"stray.mp4\"") && l.Contains("\"Not sent from the preview room\""));
+        Assert.Contains(lines, l => l.StartsWith("\"Hall A\",\"slides\",\"PNG slides (1)\",3,"));
         await PreviewsDone(s);
         s.Shutdown();
     }

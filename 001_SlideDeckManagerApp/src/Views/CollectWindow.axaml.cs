@@ -284,7 +284,9 @@ public partial class CollectWindow : Window
         }
 
         // The report, even if you stopped early.
-        try { File.WriteAllText(Path.Combine(dest, "Collected decks report.csv"), report.ToString(), new UTF8Encoding(true)); } catch { }
+        string? reportError = null;
+        try { File.WriteAllText(Path.Combine(dest, "Collected decks report.csv"), report.ToString(), new UTF8Encoding(true)); }
+        catch (System.Exception ex) { reportError = ex.Message; }
 
         // This is read before the token source is disposed and cleared.
         var stoppedEarly = ct.IsCancellationRequested;
@@ -297,7 +299,8 @@ public partial class CollectWindow : Window
         ProgressText.Text = stoppedEarly
             ? "Stopped."
             : $"Done: {done} machine{(done == 1 ? "" : "s")} collected ({Protocol.FormatBytes(totalBytes)})"
-              + (failed > 0 ? $", {failed} not collected" : "") + ". The report is in the folder.";
+              + (failed > 0 ? $", {failed} not collected" : "")
+              + (reportError is null ? ". The report is in the folder." : ". The report couldn't be written: " + reportError);
         OpenButton.IsEnabled = Directory.Exists(dest);
     }
 

@@ -38,6 +38,7 @@ public partial class FindRoomsWindow : Window
         StatusText.Text = "Searching…";
         Results.ItemsSource = null;
         List<Sdm.Shared.RoomAnnouncement> found;
+        string? failure = null;
         try
         {
             found = await Sdm.Shared.Protocol.DiscoverAsync(TimeSpan.FromSeconds(3));
@@ -45,11 +46,12 @@ public partial class FindRoomsWindow : Window
         catch (Exception ex)
         {
             found = [];
-            StatusText.Text = "Search failed: " + ex.Message;
+            failure = "Search failed: " + ex.Message;
         }
-        // Runs after a failure too, with an empty list, which replaces the error message with the
+        // Runs after a failure too, with an empty list; the error message then replaces the
         // no-rooms text.
         Show(found);
+        if (failure is not null) StatusText.Text = failure;
         Busy.IsVisible = false;
         ScanButton.IsEnabled = true;
     }
