@@ -120,6 +120,13 @@ public class RoomTests : TempHome
         Assert.Null(await S.MoveToRoomAsync(deck, a.Id));
         await Until(() => deck.Status == DeckStatus.Sent);
         Assert.Empty(Directory.GetFiles(b.Path));
+        // And renamed: the copy under the old name comes back.
+        cfg = S.Config.Clone();
+        cfg.Room(a.Id)!.Enabled = false;
+        S.ApplyConfig(cfg);
+        S.QueueSend(deck);
+        Assert.Null(await S.RenameAsync(deck, "Closing"));
+        Assert.Empty(Directory.GetFiles(a.Path));
     }
 
     [Fact]
