@@ -112,18 +112,20 @@ public class RoomTests : TempHome
         Assert.Equal(["Opening.pptx"], Directory.GetFiles(b.Path).Select(Path.GetFileName));
         Assert.True(System.IO.File.Exists(Path.Combine(b.Path, "_withdrawn", "talk.pptx")));
 
+        void SwitchOff(RoomConfig room)
+        {
+            var cfg = S.Config.Clone();
+            cfg.Room(room.Id)!.Enabled = false;
+            S.ApplyConfig(cfg);
+        }
         // Queued for a resend that waits, then moved: the copy on show in the old room comes back too.
-        var cfg = S.Config.Clone();
-        cfg.Room(b.Id)!.Enabled = false;
-        S.ApplyConfig(cfg);
+        SwitchOff(b);
         S.QueueSend(deck);
         Assert.Null(await S.MoveToRoomAsync(deck, a.Id));
         await Until(() => deck.Status == DeckStatus.Sent);
         Assert.Empty(Directory.GetFiles(b.Path));
         // And renamed: the copy under the old name comes back.
-        cfg = S.Config.Clone();
-        cfg.Room(a.Id)!.Enabled = false;
-        S.ApplyConfig(cfg);
+        SwitchOff(a);
         S.QueueSend(deck);
         Assert.Null(await S.RenameAsync(deck, "Closing"));
         Assert.Empty(Directory.GetFiles(a.Path));

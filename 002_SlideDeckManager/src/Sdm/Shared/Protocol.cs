@@ -79,13 +79,9 @@ public static class Protocol
         || f.Name.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)
         || (OperatingSystem.IsWindows() && (f.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0);
 
-    /// <summary>Whether a file inside a deck folder sits in a skipped folder (e.g. a dot-named cache).</summary>
-    static bool InSkippedFolder(FileInfo f, DirectoryInfo deck)
-    {
-        for (var d = f.Directory; d != null && d.FullName != deck.FullName; d = d.Parent)
-            if (Skipped(d)) return true;
-        return false;
-    }
+    /// <summary>The files of a deck folder at every depth, not entering skipped folders (e.g. a dot-named cache).</summary>
+    static IEnumerable<FileInfo> DeckFiles(DirectoryInfo dir) =>
+        dir.EnumerateFiles().Where(i => !Skipped(i)).Concat(dir.EnumerateDirectories().Where(d => !Skipped(d)).SelectMany(DeckFiles));
 
     /// <summary>
     /// The decks in a folder, top level only, sorted by name: files, and folders of slides with
@@ -104,7 +100,7 @@ public static class Protocol
                 var f = new RoomFile { Name = entry.Name, ModifiedUtc = entry.LastWriteTimeUtc };
                 if (entry is DirectoryInfo dir)
                 {
-                    var inside = dir.EnumerateFiles("*", SearchOption.AllDirectories).Where(i => !Skipped(i) && !InSkippedFolder(i, dir)).ToList();
+                    var inside = DeckFiles(dir).ToList();
                     f.IsFolder = true;
                     f.FileCount = inside.Count;
                     f.Size = inside.Sum(i => i.Length);

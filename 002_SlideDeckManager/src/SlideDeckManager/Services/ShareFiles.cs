@@ -433,17 +433,18 @@ public static class ShareFiles
         return items.OrderBy(i => i.RelativePath, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
+    /// Characters no name on a share may hold: this platform's invalid ones, and Windows' added
+    /// explicitly so names made on Linux or macOS stay valid on every share.
+    public static readonly HashSet<char> InvalidNameChars = Path.GetInvalidFileNameChars()
+        .Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
+        .ToHashSet();
+
     /// A folder name every file system accepts; "Room" when nothing usable is left.
     public static string SafeFolderName(string name)
     {
-        // Windows-invalid characters are added explicitly so names made on Linux or macOS stay
-        // valid on every share.
-        var bad = Path.GetInvalidFileNameChars()
-                      .Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
-                      .ToHashSet();
         // For example "Room 3: A/B." becomes "Room 3- A-B"; trailing dots are removed because
         // Windows drops them.
-        var cleaned = new string(name.Select(c => bad.Contains(c) ? '-' : c).ToArray())
+        var cleaned = new string(name.Select(c => InvalidNameChars.Contains(c) ? '-' : c).ToArray())
                           .Trim()
                           .TrimEnd('.');
         return cleaned.Length != 0 ? cleaned : "Room";
