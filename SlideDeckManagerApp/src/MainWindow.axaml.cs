@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         StatusFilter.ItemsSource = Statuses;
         StatusFilter.SelectedIndex = 0;
         RoomCards.ItemsSource = S.Rooms;
-        RoomCards.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RoomVm>((_, _) => (Control)XamlClosure_2.Build_11(this));
+        RoomCards.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RoomVm>((_, _) => RoomCardTemplate.Build(this));
         BuildRoomFilters();
 
         // Tooltips spell out the keyboard shortcut

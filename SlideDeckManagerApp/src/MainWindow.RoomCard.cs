@@ -11,13 +11,13 @@ namespace SlideDeckManager.App
 {
     public partial class MainWindow
     {
-        private partial class XamlClosure_2
+        private static class RoomCardTemplate
         {
             /// <summary>
             /// Builds one room card; its bindings resolve against the room item, so every binding
             /// path names a member of that item.
             /// </summary>
-            public static object Build_11(MainWindow window)
+            public static Control Build(MainWindow window)
             {
                 // The window supplies the click handlers and the shared brush resources.
 
