@@ -288,9 +288,9 @@ public partial class MainWindow : Window
         ("2. Add decks",
          $"Click Add files ({Shortcut.Label("O")}) or drag files or folders from a USB stick onto "
          + "this window, then pick the room. Files are copied into the library on "
-         + $"{Platform.IPlatform.Current.ThisComputer}, so the speaker can take their stick straight away."
+         + $"{Os.ThisComputer}, so the speaker can take their stick straight away."
          + "\n\nPDFs are turned into a 16:9 PowerPoint automatically (one page per slide) and that's what the room receives. "
-         + $"Keynote decks are converted to PowerPoint {(Platform.IPlatform.Current.KeynoteAvailable ? "here with Keynote." : "by a Mac running the Room Client with Keynote installed.")}"),
+         + $"Keynote decks are converted to PowerPoint {(Os.KeynoteAvailable ? "here with Keynote." : "by a Mac running the Room Client with Keynote installed.")}"),
         ("3. Check them",
          "Select a deck to see its slides. Automatic checks flag a screen ratio that doesn't match "
          + "the room, missing fonts, linked videos that won't travel with the file, and very large files."

@@ -95,11 +95,11 @@ public partial class MainWindow : Window
         var deck = _current;
         if (deck is null) return;
         var s = deck.Status;
-        var done = deck.IsUsed;
+        var used = deck.IsUsed;
         var roomName = deck.RoomName;
 
         // Checking is offered once per deck, and again after it was marked as an issue.
-        CheckButton.IsVisible = !done && s != DeckStatus.Replaced && (deck.CheckedAt is null || s == DeckStatus.Issue);
+        CheckButton.IsVisible = !used && s != DeckStatus.Replaced && (deck.CheckedAt is null || s == DeckStatus.Issue);
         SendButton.IsVisible = s is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Sent or DeckStatus.Replaced;
         SendButton.Content = s == DeckStatus.Sent ? Shortcut.With($"Resend to {roomName}", "Enter")
                           : s == DeckStatus.Replaced ? $"Send this older version to {roomName}"
@@ -107,11 +107,11 @@ public partial class MainWindow : Window
         SendButton.Classes.Set("primary", s != DeckStatus.Sent);
         CancelSendButton.IsVisible = s == DeckStatus.Queued;
         PullBackButton.IsVisible = s == DeckStatus.Sent;
-        IssueButton.IsVisible = !done && s != DeckStatus.Replaced;
+        IssueButton.IsVisible = !used && s != DeckStatus.Replaced;
 
         RemoveButton.IsVisible = s is DeckStatus.New or DeckStatus.Checked or DeckStatus.Issue or DeckStatus.Replaced;
-        DeckRoom.IsEnabled = !done && s != DeckStatus.Replaced;
-        RenameButton.IsVisible = !done && s != DeckStatus.Replaced;
+        DeckRoom.IsEnabled = !used && s != DeckStatus.Replaced;
+        RenameButton.IsVisible = !used && s != DeckStatus.Replaced;
 
         var room = S.Config.Room(deck.RoomId);
         // A null from UsesSlideImages counts as "not converting", so the note appears only when

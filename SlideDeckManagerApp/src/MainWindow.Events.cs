@@ -29,7 +29,8 @@ public partial class MainWindow : Window
             "*.jpg", "*.jpeg", "*.png", "*.bmp", "*.gif", "*.tif", "*.tiff" }
     };
 
-    // Re-renders the preview when the deck that changed is the one being shown.
+    // Re-renders the preview when the deck that changed is the one shown, or the one previewed
+    // while several are selected.
     private void Deck_Changed(Deck d)
     {
         if (d == _current || (d == _lastPreviewed && _selected.Count > 1))

@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         // and a warning is shown.
         bool warn = notChecked > 0 || issues > 0;
         if (!await Dlg.Confirm(this, $"Send {go.Count} deck{(go.Count == 1 ? "" : "s")}?", string.Join("\n", lines),
-                ok: warn ? "Send anyway" : "Send", @cancel: "Cancel", kind: warn ? Dlg.Kind.Warning : Dlg.Kind.Info)) return;
+                ok: warn ? "Send anyway" : "Send", cancel: "Cancel", kind: warn ? Dlg.Kind.Warning : Dlg.Kind.Info)) return;
 
         foreach (var d in go) S.QueueSend(d);
         RefreshBulk();
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         if (list.Count == 0) return;
         if (!await Dlg.Confirm(this, $"Pull back {list.Count} deck{(list.Count == 1 ? "" : "s")}?",
                 "They'll be moved off the room machines into each room's _withdrawn folder (not deleted). Any that are open on a room machine will fail until closed.",
-                ok: "Pull back", @cancel: "Cancel", kind: Dlg.Kind.Danger)) return;
+                ok: "Pull back", cancel: "Cancel", kind: Dlg.Kind.Danger)) return;
         var errors = new List<string>();
         // Pull-backs run one at a time so the progress text stays accurate. A failure is recorded
         // and the loop moves on to the next deck.
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
         var kept = list.Count >= _selected.Count ? "" : $"\n\n{_selected.Count - list.Count} selected deck(s) that are sent or waiting to send are kept.";
         if (!await Dlg.Confirm(this, $"Remove {list.Count} deck{(list.Count == 1 ? "" : "s")} from the list?",
                 $"They and their library copies will be removed from {Os.ThisComputer}. Nothing on the room machines is touched.{kept}",
-                ok: "Remove", @cancel: "Cancel", kind: Dlg.Kind.Danger)) return;
+                ok: "Remove", cancel: "Cancel", kind: Dlg.Kind.Danger)) return;
         // The selection is cleared before removal so that no removed deck stays selected or
         // previewed.
         DeckList.UnselectAll();

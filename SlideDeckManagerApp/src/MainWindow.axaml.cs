@@ -62,27 +62,15 @@ public partial class MainWindow : Window
 
         S.QueueChanged += OnQueueChanged;
         S.RoomsChanged += BuildRoomFilters;
-        S.DeckPreviewUpdated += d =>
-        {
-            // Re-render for the shown deck — and for the previewed one even
-            // while several are selected
-            if (d == _current || (d == _lastPreviewed && _selected.Count > 1)) ShowPreview(d);
-        };
-        S.Decks.CollectionChanged += (_, _) => { RefreshDeckView(); UpdateCounts(); };
-        S.LogEntries.CollectionChanged += (_, e) =>
-        {
-            // Only additions for the deck now shown reload its history; removals, resets and other
-            // decks' entries leave it as is.
-            if (_current != null && e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add
-                && e.NewItems?.OfType<LogEntry>().Any(l => l.DeckId == _current.Id) == true)
-                LoadHistory();
-        };
+        S.DeckPreviewUpdated += Deck_Changed;
+        S.Decks.CollectionChanged += Decks_CollectionChanged;
+        S.LogEntries.CollectionChanged += Log_CollectionChanged;
 
-        SearchBox.TextChanged += (_, _) => Filter_Changed(SearchBox, null);
-        LogSearch.TextChanged += (_, _) => _logView.Refresh();
+        SearchBox.TextChanged += SearchBox_TextChanged;
+        LogSearch.TextChanged += LogSearch_TextChanged;
 
         AddHandler(DragDrop.DragOverEvent, Window_DragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        AddHandler(DragDrop.DragLeaveEvent, (_, _) => DropHint.IsVisible = false, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DragLeaveEvent, Window_DragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, Window_Drop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Tunnel routing lets the window see shortcut keys before a focused text box or grid
         // consumes them.
@@ -95,13 +83,8 @@ public partial class MainWindow : Window
         SelectDeck(null);
         RefreshUpdateButton();
 
-        // New users get a guided tour the first time
-        Opened += (_, _) =>
-        {
-            // Run on Opened rather than in the constructor so the tour is laid over a window that
-            // is already shown.
-            if (!S.Config.TutorialDone) ShowTutorial(0);
-        };
+        // New users get a guided tour the first time, laid over a window that is already shown
+        Opened += Window_Opened;
     }
 
     private void RefreshHeader()
@@ -168,9 +151,9 @@ public partial class MainWindow : Window
 
         // The log filter gets its own copy of the list so the two combo boxes never share one
         // ItemsSource instance.
-        LogRoomFilter.ItemsSource = items.ToList();
-        LogRoomFilter.SelectedItem = ((List<FilterItem>)LogRoomFilter.ItemsSource!)
-            .FirstOrDefault(i => i.RoomId == keepLog) ?? ((List<FilterItem>)LogRoomFilter.ItemsSource!)[0];
+        var logItems = items.ToList();
+        LogRoomFilter.ItemsSource = logItems;
+        LogRoomFilter.SelectedItem = logItems.FirstOrDefault(i => i.RoomId == keepLog) ?? logItems[0];
 
         DeckRoomItems();
         NoRoomsText.IsVisible = S.Rooms.Count == 0;
