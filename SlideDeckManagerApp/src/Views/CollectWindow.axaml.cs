@@ -48,9 +48,9 @@ public partial class CollectWindow : Window
         // different minutes get separate folders.
         var folder = string.IsNullOrWhiteSpace(S.Config.EventName) ? "Show" : ShareFiles.SafeFolderName(S.Config.EventName);
         DestBox.Text = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             "Slide Deck Manager Collected",
-            $"{folder} {System.DateTime.Now:yyyy-MM-dd HHmm}");
+            $"{folder} {DateTime.Now:yyyy-MM-dd HHmm}");
 
         if (_rooms.Count == 0)
         {
@@ -135,7 +135,7 @@ public partial class CollectWindow : Window
         }
         // The folder is created before anything is locked, so a bad path leaves the window usable.
         try { Directory.CreateDirectory(dest); }
-        catch (System.Exception ex) { await Dlg.Info(this, "Couldn't create the folder", ex.Message, Dlg.Kind.Danger); return; }
+        catch (Exception ex) { await Dlg.Info(this, "Couldn't create the folder", ex.Message, Dlg.Kind.Danger); return; }
 
         var archive = ArchiveBox.IsChecked == true;
         _cts = new CancellationTokenSource();
@@ -154,7 +154,7 @@ public partial class CollectWindow : Window
         var report = new StringBuilder("Room,Deck,Type,Size (bytes),Modified on room machine,Status,Sent as,Sent at\r\n");
         var account = S.Config.AccountName;
         var password = CredentialStore.LoadPassword();
-        var usedLabels = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var usedLabels = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int done = 0, failed = 0;
         long totalBytes = 0;
         int which = SourceBox.SelectedIndex;
@@ -231,7 +231,7 @@ public partial class CollectWindow : Window
 
             try
             {
-                var collected = await System.Threading.Tasks.Task.Run(() =>
+                var collected = await Task.Run(() =>
                 {
                     var u = ShareConnector.Ensure(source, account, password);
                     // Ensure returns a message on failure and null on success. Throwing here sends
@@ -267,12 +267,12 @@ public partial class CollectWindow : Window
                 S.Log("Collected", rc.Name, "", $"{summary} from the {kind} → {target}");
                 done++;
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 AddResult("✕ Stopped. Files copied so far are kept.", "DangerBrush");
                 break;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // The share connection for this source is forgotten after any failure, so the next
                 // attempt connects again.
@@ -286,7 +286,7 @@ public partial class CollectWindow : Window
         // The report, even if you stopped early.
         string? reportError = null;
         try { File.WriteAllText(Path.Combine(dest, "Collected decks report.csv"), report.ToString(), new UTF8Encoding(true)); }
-        catch (System.Exception ex) { reportError = ex.Message; }
+        catch (Exception ex) { reportError = ex.Message; }
 
         // This is read before the token source is disposed and cleared.
         var stoppedEarly = ct.IsCancellationRequested;
@@ -313,12 +313,12 @@ public partial class CollectWindow : Window
         var deck = S.Decks.FirstOrDefault(d => d.RoomId == roomId
                                                && d.Status == DeckStatus.Sent
                                                && d.SentName is not null
-                                               && string.Equals(d.SentName, relative, System.StringComparison.OrdinalIgnoreCase)
+                                               && string.Equals(d.SentName, relative, StringComparison.OrdinalIgnoreCase)
                                                && d.SentAsFolder == item.IsFolderDeck);
         if (deck is null)
         {
-            if (relative.Equals("_old", System.StringComparison.OrdinalIgnoreCase)) return ("Older versions (_old)", null);
-            if (relative.Equals("_withdrawn", System.StringComparison.OrdinalIgnoreCase)) return ("Pulled-back decks (_withdrawn)", null);
+            if (relative.Equals("_old", StringComparison.OrdinalIgnoreCase)) return ("Older versions (_old)", null);
+            if (relative.Equals("_withdrawn", StringComparison.OrdinalIgnoreCase)) return ("Pulled-back decks (_withdrawn)", null);
             return ("Not sent from the preview room", null);
         }
 
@@ -327,10 +327,10 @@ public partial class CollectWindow : Window
         // sent at 10:00 and modified at 10:01 counts as sent; at 10:03 it counts as changed. With
         // no SentAt, MinValue makes any modification time count as changed.
         if (item.IsFolderDeck)
-            changed = item.ModifiedUtc > (deck.SentAt ?? System.DateTime.MinValue).ToUniversalTime().AddMinutes(2);
+            changed = item.ModifiedUtc > (deck.SentAt ?? DateTime.MinValue).ToUniversalTime().AddMinutes(2);
         else
             changed = item.Size != deck.SizeOnRoomPc
-                      || item.ModifiedUtc > (deck.SentAt?.ToUniversalTime().AddMinutes(2) ?? System.DateTime.MaxValue);
+                      || item.ModifiedUtc > (deck.SentAt?.ToUniversalTime().AddMinutes(2) ?? DateTime.MaxValue);
         return (changed ? "Changed on room machine" : "As sent", deck);
     }
 

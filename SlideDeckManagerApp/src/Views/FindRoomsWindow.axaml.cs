@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Sdm.Shared;
 using SlideDeckManager.Models;
 
 namespace SlideDeckManager.App.Views;
@@ -15,7 +16,7 @@ public partial class FindRoomsWindow : Window
 
     private readonly AppConfig _cfg = new();
     private readonly Func<string> _nextColour = () => RoomConfig.Palette[0];
-    private List<Sdm.Shared.RoomAnnouncement> _found = [];
+    private List<RoomAnnouncement> _found = [];
 
     public FindRoomsWindow()
     {
@@ -37,11 +38,11 @@ public partial class FindRoomsWindow : Window
         Busy.IsVisible = true;
         StatusText.Text = "Searching…";
         Results.ItemsSource = null;
-        List<Sdm.Shared.RoomAnnouncement> found;
+        List<RoomAnnouncement> found;
         string? failure = null;
         try
         {
-            found = await Sdm.Shared.Protocol.DiscoverAsync(TimeSpan.FromSeconds(3));
+            found = await Protocol.DiscoverAsync(TimeSpan.FromSeconds(3));
         }
         catch (Exception ex)
         {
@@ -57,25 +58,25 @@ public partial class FindRoomsWindow : Window
     }
 
     /// <summary>Shows a list that's already been found, instead of re-scanning here.</summary>
-    public void Show(List<Sdm.Shared.RoomAnnouncement> found)
+    public void Show(List<RoomAnnouncement> found)
     {
         _found = found;
         // Rows are grouped by room name ignoring case, with the main machine before its backup.
         Results.ItemsSource = found
             .OrderBy(a => a.RoomName, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(a => Sdm.Shared.RoomRoles.IsBackup(a.Role))
+            .ThenBy(a => RoomRoles.IsBackup(a.Role))
             .Select(a =>
             {
                 // The partner is a set-up machine of the opposite role whose room name matches
                 // ignoring case and surrounding spaces; blank room names never pair.
                 var partner = found.FirstOrDefault(o => o != a && o.SetupComplete
-                    && Sdm.Shared.RoomRoles.IsBackup(o.Role) != Sdm.Shared.RoomRoles.IsBackup(a.Role)
+                    && RoomRoles.IsBackup(o.Role) != RoomRoles.IsBackup(a.Role)
                     && !string.IsNullOrWhiteSpace(a.RoomName)
                     && o.RoomName.Trim().Equals(a.RoomName.Trim(), StringComparison.OrdinalIgnoreCase));
-                var f = new FoundRoom { A = a, Partner = partner };
+                var f = new FoundRoom { Announcement = a, Partner = partner };
                 // Backup machines are matched to a room by backup client id, then backup path,
                 // then room name; main machines only by client id, then path.
-                f.Existing = Sdm.Shared.RoomRoles.IsBackup(a.Role)
+                f.Existing = RoomRoles.IsBackup(a.Role)
                     ? _cfg.Rooms.FirstOrDefault(r => r.BackupClientId == a.ClientId) ??
                       _cfg.Rooms.FirstOrDefault(r => r.BackupPath.Equals(a.SharePath, StringComparison.OrdinalIgnoreCase)) ??
                       _cfg.Rooms.FirstOrDefault(r => Same(r.Name, a.RoomName))
@@ -85,7 +86,7 @@ public partial class FindRoomsWindow : Window
             })
             .ToList();
 
-        var backups = found.Count(a => Sdm.Shared.RoomRoles.IsBackup(a.Role));
+        var backups = found.Count(a => RoomRoles.IsBackup(a.Role));
         StatusText.Text = found.Count == 0
             ? "No Room Clients answered. Check the Room Client is running and set up on each graphics machine, " +
               "and that both machines are on the same network. You can also add a room by hand."
@@ -106,8 +107,8 @@ public partial class FindRoomsWindow : Window
         // A backup row with no existing room takes its paired main machine as the primary, so a
         // new room is created for both; with an existing room the primary stays null and the
         // backup is attached to that room.
-        var primary = f.IsBackup ? (f.Existing is null ? f.Partner : null) : f.A;
-        var backup = f.IsBackup ? f.A : f.Partner;
+        var primary = f.IsBackup ? (f.Existing is null ? f.Partner : null) : f.Announcement;
+        var backup = f.IsBackup ? f.Announcement : f.Partner;
         // Adding a main machine leaves a backup that is already paired with another room alone.
         // Adding the backup itself explicitly moves it to this room.
         if (!f.IsBackup && backup is not null && _cfg.Rooms.Any(r => r.BackupClientId == backup.ClientId && r.Id != f.Existing?.Id))

@@ -5,28 +5,28 @@ namespace SlideDeckManager.Models;
 /// <summary>A Room Client found on the network, not yet added as a room.</summary>
 public sealed class FoundRoom
 {
-    public RoomAnnouncement A { get; init; } = new();
+    public RoomAnnouncement Announcement { get; init; } = new();
     public RoomConfig? Existing { get; set; }
     /// <summary>A backup that announced itself on its own, waiting for its main machine.</summary>
     public RoomAnnouncement? Partner { get; init; }
 
-    public bool   IsBackup     => RoomRoles.IsBackup(A.Role);
-    public string RoomName     => !string.IsNullOrWhiteSpace(A.RoomName) ? A.RoomName : "(not named yet)";
-    public string RoleText     => RoomRoles.Label(A.Role);
-    public string Detail       => $"{A.MachineName}{(A.Platform != null ? " (" + A.Platform + ")" : "")} · {A.SharePath} · {A.Address}"
-                                  + (A.PowerPoint is true ? "\nPowerPoint " + A.PowerPointVersion + " found"
-                                     : A.PowerPoint is false ? "\nNo PowerPoint — decks will be sent as 1920×1080 PNG slides" : "");
-    public string PairCode     => A.PairCode;
+    public bool   IsBackup     => RoomRoles.IsBackup(Announcement.Role);
+    public string RoomName     => !string.IsNullOrWhiteSpace(Announcement.RoomName) ? Announcement.RoomName : "(not named yet)";
+    public string RoleText     => RoomRoles.Label(Announcement.Role);
+    public string Detail       => $"{Announcement.MachineName}{(Announcement.Platform != null ? " (" + Announcement.Platform + ")" : "")} · {Announcement.SharePath} · {Announcement.Address}"
+                                  + (Announcement.PowerPoint is true ? "\nPowerPoint " + Announcement.PowerPointVersion + " found"
+                                     : Announcement.PowerPoint is false ? "\nNo PowerPoint — decks will be sent as 1920×1080 PNG slides" : "");
+    public string PairCode     => Announcement.PairCode;
 
-    public bool   Ready        => A.SetupComplete;
+    public bool   Ready        => Announcement.SetupComplete;
     /// <summary>
     /// A backup counts as up to date when its share path and client id match the stored backup. A
     /// main machine also has to match the room name. Paths are compared ignoring case, but names
     /// and ids must match exactly.
     /// </summary>
     public bool   UpToDate     => Existing != null && (IsBackup
-        ? Existing.BackupPath.Equals(A.SharePath, StringComparison.OrdinalIgnoreCase) && Existing.BackupClientId == A.ClientId
-        : Existing.Path.Equals(A.SharePath, StringComparison.OrdinalIgnoreCase) && Existing.Name == A.RoomName && Existing.ClientId == A.ClientId);
+        ? Existing.BackupPath.Equals(Announcement.SharePath, StringComparison.OrdinalIgnoreCase) && Existing.BackupClientId == Announcement.ClientId
+        : Existing.Path.Equals(Announcement.SharePath, StringComparison.OrdinalIgnoreCase) && Existing.Name == Announcement.RoomName && Existing.ClientId == Announcement.ClientId);
 
     /// <summary>
     /// A backup with no existing room and no announced main machine can't be added by itself.
