@@ -85,7 +85,6 @@ public partial class SettingsWindow : Window
         _editing = null;
         _cfg.Rooms.Remove(item.Config);
         _items.Remove(item);
-        _editing = null;
         // After a removal the first room is selected, or nothing when the list is empty.
         RoomsList.SelectedIndex = _items.Count > 0 ? 0 : -1;
         UpdateRoomEditor();
@@ -192,7 +191,7 @@ public partial class SettingsWindow : Window
             $"This replaces the event name, account name and the {_cfg.Rooms.Count} room(s) here with {imported.Rooms.Count} room(s) from the file. This computer's library folder, operator name and PIN are kept.",
             "Import", "Cancel", Dlg.Kind.Warning)) return;
 
-        // Nothing that belongs to this machine, or its credentiaL, comes from the file.
+        // Nothing that belongs to this machine, or its credential, comes from the file.
         imported.LibraryFolder = LibraryFolder.Text?.Trim() ?? "";
         // Values still unsaved in the text boxes are kept, not the stored ones, so an import
         // doesn't undo typing in progress.

@@ -95,23 +95,20 @@ public partial class SettingsWindow : Window
             if (!await SendService.IsReachableAsync(f))
             { allOk = false; lines.Add($"✕ {label}: {Protocol.HostFromUnc(f) ?? f} isn't answering on the network (file sharing port 445)."); continue; }
 
-            // Each loop pass gets its own copy of the destination path for the background lambda,
-            // so the closure never reads a later value.
-            var folderCopy = f;
             // The connect and write checks run on a worker thread so the window stays responsive.
             // A null result means the destination passed.
             var error = await Task.Run(() =>
             {
-                var failure = ShareConnector.Ensure(folderCopy, account, savedPassword, true);
+                var failure = ShareConnector.Ensure(f, account, savedPassword, true);
                 if (failure != null) return failure;
-                var local = SharePaths.Local(folderCopy);
+                var local = SharePaths.Local(f);
                 try
                 { Directory.CreateDirectory(local); var probe = Path.Combine(local, $"sdm-test-{Guid.NewGuid():N}.txt"); File.WriteAllText(probe, "Slide Deck Manager connection test"); File.Delete(probe); return null; }
-                catch (Exception ex) { return $"Connected, but couldn't write to {folderCopy}: {ex.Message}"; }
+                catch (Exception ex) { return $"Connected, but couldn't write to {f}: {ex.Message}"; }
             });
             if (error == null)
             {
-                lines.Add($"✓ {label}: connected and able to write to {folderCopy}");
+                lines.Add($"✓ {label}: connected and able to write to {f}");
             }
             else { allOk = false; lines.Add($"✕ {label}: {error}"); }
         }

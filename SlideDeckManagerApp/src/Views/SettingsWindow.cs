@@ -1,11 +1,13 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SkiaSharp;
+using Sdm.Shared;
 using SlideDeckManager.Models;
 using SlideDeckManager.Platform;
 using SlideDeckManager.Services;
@@ -34,7 +36,7 @@ public partial class SettingsWindow : Window
         PdfSlideWidth.ItemsSource = PdfWidths;
         RoomPlayback.ItemsSource = Playbacks;
         RoomsList.ItemsSource = _items;
-        LibraryLabel.Text = $"Library folder on {IPlatform.Current.ThisComputer}";
+        LibraryLabel.Text = $"Library folder on {Os.ThisComputer}";
         AccountHelp.Text =
             "One account is used for every room. Use the same name and password when running the Room Client setup. " +
             $"The password is kept in {(OperatingSystem.IsWindows() ? "Windows Credential Manager" : "the macOS Keychain")}, not in settings files.";
@@ -82,7 +84,7 @@ public partial class SettingsWindow : Window
     private void ShowVersion()
     {
         var result = App.State?.Updater.Last;
-        UpdateVersionText.Text = $"This is Slide Deck Manager {Services.UpdateService.Version} for " +
+        UpdateVersionText.Text = $"This is Slide Deck Manager {UpdateService.Version} for " +
                                $"{(OperatingSystem.IsMacOS() ? "Mac" : "Windows")}." +
                                (result != null ? " " + result.Summary : "");
     }
@@ -95,7 +97,7 @@ public partial class SettingsWindow : Window
         string hex = _cfg.BackdropColourHex;
 
         BackdropPreview.Source = bg is null ? null : ImageLoader.Load(bg, 480);
-        BackdropFrame.Background = (IBrush)Models.UiBrushes.FromHex('#' + hex);
+        BackdropFrame.Background = (IBrush)UiBrushes.FromHex('#' + hex);
         // Black is the default, so only a non-black colour or a picture counts as a backdrop that
         // Remove can clear.
         BackdropMode.Text = bg != null ? "Picture" : hex == "000000" ? "Black" : $"Colour #{hex}";
@@ -107,8 +109,8 @@ public partial class SettingsWindow : Window
         DesktopNone.IsVisible = desktop is null;
         RemoveDesktopButton.IsEnabled = desktop != null;
         DesktopInfo.Text = desktop == null ? ""
-            : Services.Imaging.Size(desktop) is var s && s != null
-                ? $"{s.Value.w} × {s.Value.h}, {Sdm.Shared.Protocol.FormatBytes(new FileInfo(desktop).Length)}"
+            : Imaging.Size(desktop) is var s && s != null
+                ? $"{s.Value.w} × {s.Value.h}, {Protocol.FormatBytes(new FileInfo(desktop).Length)}"
                 : "";
     }
 
@@ -139,7 +141,7 @@ public partial class SettingsWindow : Window
             // file.
             string dest = Path.Combine(AppConfig.AppDataFolder, $"backdrop-{DateTime.Now:yyyyMMddHHmmss}.jpg");
             // Cover the whole slide, then cut off centrally.
-            int wide = Services.Imaging.SaveCroppedToFill(file, dest, 3840, 2160);
+            int wide = Imaging.SaveCroppedToFill(file, dest, 3840, 2160);
             // Files made in this session are recorded in _createdImages.
             _createdImages.Add(dest);
             _cfg.BackdropImage = dest;
@@ -207,15 +209,15 @@ public partial class SettingsWindow : Window
             if (DesktopFormats.Contains(ext))
             {
                 // Check it opens at all before adopting it.
-                using (Services.Imaging.Load(file)) { }
+                using (Imaging.Load(file)) { }
                 dest = Path.Combine(AppConfig.AppDataFolder, $"desktop-{DateTime.Now:yyyyMMddHHmmss}{(ext == ".jpeg" ? ".jpg" : ext)}");
                 File.Copy(file, dest, true);
             }
             else
             {
                 dest = Path.Combine(AppConfig.AppDataFolder, $"desktop-{DateTime.Now:yyyyMMddHHmmss}.jpg");
-                using var bmp = Services.Imaging.Load(file);
-                Services.Imaging.SaveJpeg(bmp, dest);
+                using var bmp = Imaging.Load(file);
+                Imaging.SaveJpeg(bmp, dest);
             }
             _createdImages.Add(dest);
             _cfg.DesktopImage = dest;
@@ -235,11 +237,11 @@ public partial class SettingsWindow : Window
             {
                 Width = 28,
                 Height = 28,
-                CornerRadius = new Avalonia.CornerRadius(6),
-                Margin = new Avalonia.Thickness(0, 0, 8, 8),
-                Padding = new Avalonia.Thickness(0),
-                BorderThickness = new Avalonia.Thickness(1),
-                Background = (IBrush)Models.UiBrushes.FromHex(hex),
+                CornerRadius = new CornerRadius(6),
+                Margin = new Thickness(0, 0, 8, 8),
+                Padding = new Thickness(0),
+                BorderThickness = new Thickness(1),
+                Background = (IBrush)UiBrushes.FromHex(hex),
                 BorderBrush = (IBrush)this.FindResource("BorderBrush")!,
                 Tag = hex,
             };
@@ -264,7 +266,7 @@ public partial class SettingsWindow : Window
         {
             bool on = _editing != null && string.Equals((string?)b.Tag, _editing.Config.Colour, StringComparison.OrdinalIgnoreCase);
             b.BorderBrush = (IBrush)this.FindResource(on ? "TextBrush" : "BorderBrush")!;
-            b.BorderThickness = new Avalonia.Thickness(on ? 3 : 1);
+            b.BorderThickness = new Thickness(on ? 3 : 1);
         }
     }
 
@@ -367,7 +369,6 @@ public partial class SettingsWindow : Window
         _editing = null;
         _items.Clear();
         foreach (var r in _cfg.Rooms) _items.Add(new RoomListItem(r));
-        _editing = null;
         // Selecting an item here raises SelectionChanged, which runs CommitRoom on the freshly
         // loaded values; _editing is null at that point, so nothing is written.
         RoomsList.SelectedItem = _items.FirstOrDefault(i => i.Config.Id == (win.LastAddedId ?? selectedId)) ?? _items.FirstOrDefault();

@@ -29,7 +29,7 @@ public partial class UpdateWindow : Window
         };
     }
 
-    async System.Threading.Tasks.Task CheckAsync()
+    async Task CheckAsync()
     {
         SetWorking(true, "Checking for updates…");
         var result = await S.Updater.CheckAsync();
@@ -53,9 +53,9 @@ public partial class UpdateWindow : Window
         // Each room yields two entries, main and backup client; rooms without one are skipped by
         // the null check.
         var behind = S.Rooms
-            .SelectMany(room => new[] { (room.Name, "", room.Client), (room.Name, " (backup)", room.BackupClient) })
-            .Where(x => x.Item3 is not null && Updates.IsNewer(latest ?? UpdateService.Version, x.Item3!.Version))
-            .Select(x => $"{x.Item1}{x.Item2} {x.Item3!.Version}")
+            .SelectMany(room => new[] { (room.Name, Suffix: "", Client: room.Client), (room.Name, Suffix: " (backup)", Client: room.BackupClient) })
+            .Where(x => x.Client is not null && Updates.IsNewer(latest ?? UpdateService.Version, x.Client!.Version))
+            .Select(x => $"{x.Name}{x.Suffix} {x.Client!.Version}")
             .ToList();
         RoomsText.Text = behind.Count == 0 ? ""
             : $"Room Clients on an older version: {string.Join(", ", behind)}. " +
