@@ -5,7 +5,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Linq;
-using SlideDeckManager.Models; using Sdm.Shared; using SlideDeckManager.Platform;
+using Sdm.Shared;
+using SlideDeckManager.Platform;
 
 namespace SlideDeckManager.Models
 {
@@ -39,12 +40,12 @@ namespace SlideDeckManager.Models
         /// An unset or unparsable colour falls back to black, "000000".
         /// </summary>
         public string BackdropColourHex => PptxWriterHex(BackdropColour) ?? "000000";
-        static string? PptxWriterHex(string? c) => SlideDeckManager.Services.PptxWriter.NormaliseHex(c);
+        static string? PptxWriterHex(string? c) => Services.PptxWriter.NormaliseHex(c);
         public string? DesktopImage { get; set; }
         public string? BackdropIfPresent
-            => BackdropImage != null && System.IO.File.Exists(BackdropImage) ? BackdropImage : null;
+            => BackdropImage != null && File.Exists(BackdropImage) ? BackdropImage : null;
         public string? DesktopIfPresent
-            => DesktopImage != null && System.IO.File.Exists(DesktopImage) ? DesktopImage : null;
+            => DesktopImage != null && File.Exists(DesktopImage) ? DesktopImage : null;
         /// <summary>Stamp for the Room Client to tell a backdrop change from a re-send (same name, new pixels).</summary>
         public string BackdropStamp
         {
@@ -55,7 +56,7 @@ namespace SlideDeckManager.Models
                 // colour as "colour-RRGGBB". With a file present, its name and last write time are
                 // used, so new pixels under the same name give a new stamp.
                 if (p == null) return BackdropColourHex == "000000" ? "none" : "colour-" + BackdropColourHex;
-                return System.IO.Path.GetFileName(p) + "@" + System.IO.File.GetLastWriteTimeUtc(p).Ticks;
+                return Path.GetFileName(p) + "@" + File.GetLastWriteTimeUtc(p).Ticks;
             }
         }
 
@@ -98,10 +99,10 @@ namespace SlideDeckManager.Models
         public static string ConfigPath => Path.Combine(AppDataFolder, "config.json");
 
         // Documents, resolved separately on each OS — ~/Documents elsewhere.
-        public static string DefaultLibrary() => System.IO.Path.Combine(
-            System.OperatingSystem.IsWindows()
+        public static string DefaultLibrary() => Path.Combine(
+            OperatingSystem.IsWindows()
                 ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
-                : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"),
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"),
             "Slide Deck Manager Library");
 
         public static AppConfig Load() => JsonFile.Load<AppConfig>(ConfigPath);

@@ -63,8 +63,8 @@ public sealed partial class Deck : INotifyPropertyChanged
     /// falls back to the speaker's file name.
     /// </summary>
     public string? SendBase { get => _sendBase; set { _sendBase = string.IsNullOrWhiteSpace(value) ? null : value.Trim(); Changed(nameof(SendBase)); ChangedDisplay(); } }
-    public string SendStem => SendBase ?? System.IO.Path.GetFileNameWithoutExtension(FileName);
-    public string SendExtension => ConvertedPath != null ? ".pptx" : System.IO.Path.GetExtension(FileName);
+    public string SendStem => SendBase ?? Path.GetFileNameWithoutExtension(FileName);
+    public string SendExtension => ConvertedPath != null ? ".pptx" : Path.GetExtension(FileName);
     public string SendName => SendStem + SendExtension;
     public bool IsRenamed => SendBase != null;
     public string OriginalText => IsRenamed ? "Speaker's file: " + FileName : "";

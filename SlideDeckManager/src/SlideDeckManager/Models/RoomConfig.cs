@@ -20,16 +20,16 @@ public sealed class RoomConfig
     /// agree.
     /// </summary>
     public bool    HasBackup => !string.IsNullOrWhiteSpace(BackupPath);
-    /// <summary>"16:9"|"16:10"|"4:3"|"21:9"|"none"</summary>
+    /// <summary>"16:9"|"16:10"|"4:3"|"21:9"|"Any"</summary>
     public string Aspect { get; set; } = "16:9";
     public bool Enabled { get; set; } = true;
 
     /// <summary>
     /// "auto" (default): PowerPoint if the room reports one, else PNG slides.
-    /// "powerpoint": always send as a PowerPoint file (real video/animation).
-    /// "png": always send as PNG slides (works anywhere; video/animation do not).
+    /// "pptx": always send as a PowerPoint file (real video/animation).
+    /// "images": always send as PNG slides (works anywhere; video/animation do not).
     /// </summary>
-    public string Playback { get; set; } = "auto"; // auto | powerpoint | png
+    public string Playback { get; set; } = "auto"; // auto | pptx | images
     /// <summary>
     /// Client IDs of the main and backup machines, as reported when the room was added.
     /// </summary>
@@ -58,7 +58,7 @@ public sealed class RoomConfig
         string.IsNullOrWhiteSpace(sub) ? root.TrimEnd('\\') : System.IO.Path.Combine(root.TrimEnd('\\'), sub.Trim('\\'));
 
     /// <summary>
-    /// Width over height. "16:9" is 1.777… and "16:10" is 1.6. "none" or any unknown value gives
+    /// Width over height. "16:9" is 1.777… and "16:10" is 1.6. "Any" or any unknown value gives
     /// null, which turns off the mismatch warning in Deck.
     /// </summary>
     public double? AspectValue => Aspect switch

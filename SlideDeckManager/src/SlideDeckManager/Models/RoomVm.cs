@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Sdm.Shared;
 
 namespace SlideDeckManager.Models;
 
@@ -14,9 +15,9 @@ public sealed class RoomVm : INotifyPropertyChanged
     private bool? _backupOnline;
     /// <summary>Backup machine reachable and running Slide Deck Manager?</summary>
     public bool? BackupOnline { get => _backupOnline; set { _backupOnline = value; Raise(nameof(BackupOnline)); RaiseBackup(); } }
-    private Sdm.Shared.RoomStatus? _backupClient;
+    private RoomStatus? _backupClient;
     /// <summary>What the backup desktop's Room Client says it is — null if Slide Deck Manager isn't running there.</summary>
-    public Sdm.Shared.RoomStatus? BackupClient { get => _backupClient; set { _backupClient = value; RaiseBackup(); } }
+    public RoomStatus? BackupClient { get => _backupClient; set { _backupClient = value; RaiseBackup(); } }
     /// <summary>"Backup machine: online · Room Client 1.1.1 on ROOM-PC (windows)" — "No backup machine" when the room has none.</summary>
     public string BackupText => Config.BackupDestination == null ? "No backup machine" : $"Backup machine: {State(BackupOnline)}{(BackupClient is { } c ? $" · Room Client {c.Version} on {c.MachineName}{(c.Platform is null ? "" : " (" + c.Platform + ")")}" + Outdated(c) : "")}";
     /// <summary>
@@ -32,13 +33,13 @@ public sealed class RoomVm : INotifyPropertyChanged
             // No warning without a configured backup or while its Room Client hasn't answered, so
             // HasBackupWarning stays false then.
             if (Config.BackupDestination == null || BackupClient is not { } c) return "";
-            var problems = new System.Collections.Generic.List<string>();
+            var problems = new List<string>();
             // A null role is not flagged, so a client that doesn't report a role isn't called a
             // main machine.
-            if (!Sdm.Shared.RoomRoles.IsBackup(c.Role) && c.Role != null) problems.Add("its Room Client is set as a main machine");
+            if (!RoomRoles.IsBackup(c.Role) && c.Role != null) problems.Add("its Room Client is set as a main machine");
             // A blank room name is ignored; the comparison ignores case, so "room 1" and "Room 1"
             // match.
-            if (!string.IsNullOrWhiteSpace(c.RoomName) && !c.RoomName.Equals(Config.Name, System.StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(c.RoomName) && !c.RoomName.Equals(Config.Name, StringComparison.OrdinalIgnoreCase))
                 problems.Add($"it's named \"{c.RoomName}\"");
             // The PowerPoint check only applies in auto mode, where the main machine's PowerPoint
             // decides what is pushed; fixed "images" or "pptx" modes send the same thing to both
@@ -54,7 +55,7 @@ public sealed class RoomVm : INotifyPropertyChanged
             // Only flagged when the client reported a total size; a zero total means disk space
             // wasn't reported, while zero free with a total is a full disk. The threshold is 5 GiB
             // (5 × 1024³ bytes), the same as LowSpace.
-            if (c.TotalBytes > 0 && c.FreeBytes < 5L * 1024 * 1024 * 1024) problems.Add($"only {Sdm.Shared.Protocol.FormatBytes(c.FreeBytes)} free");
+            if (c.TotalBytes > 0 && c.FreeBytes < 5L * 1024 * 1024 * 1024) problems.Add($"only {Protocol.FormatBytes(c.FreeBytes)} free");
             return problems.Count > 0 ? "Backup machine: " + string.Join("; ", problems) + "." : "";
         }
     }
@@ -69,14 +70,14 @@ public sealed class RoomVm : INotifyPropertyChanged
     public string BackupPillText => HasBackupMachine ? "Backup " + State(BackupOnline) : "No backup configured";
     public object BackupPillBrush => HasBackupMachine ? Dot(BackupOnline) : UiBrushes.Get("MutedBrush");
 
-    private static string Detail(Sdm.Shared.RoomStatus? c, bool? online, string path, bool linked)
+    private static string Detail(RoomStatus? c, bool? online, string path, bool linked)
     {
         // Without a status, an offline machine reads "not reachable"; a reachable or
         // still-checking one is split by whether it was linked to a Room Client.
         if (c == null)
             return path + (online != false ? (linked ? " · Room Client not answering" : " · added by hand (no Room Client)") : " · not reachable");
-        var parts = new System.Collections.Generic.List<string> { c.MachineName + (c.Platform is null ? "" : " (" + c.Platform + ")"), "Room Client " + c.Version };
-        if (c.TotalBytes > 0) parts.Add(Sdm.Shared.Protocol.FormatBytes(c.FreeBytes) + " free");
+        var parts = new List<string> { c.MachineName + (c.Platform is null ? "" : " (" + c.Platform + ")"), "Room Client " + c.Version };
+        if (c.TotalBytes > 0) parts.Add(Protocol.FormatBytes(c.FreeBytes) + " free");
         if (c.Converts?.Contains("keynote") == true) parts.Add("converts Keynote");
         return string.Join(" · ", parts) + Outdated(c);
     }
@@ -93,19 +94,19 @@ public sealed class RoomVm : INotifyPropertyChanged
     /// <summary>Single-card view: raise everything the redesigned room card binds to.</summary>
     private void RaiseCard() { foreach (var n in new[] { nameof(MainPillText), nameof(MainPillBrush), nameof(HasBackupMachine), nameof(BackupPillText), nameof(BackupPillBrush),
         nameof(MainDetail), nameof(MainTooltip), nameof(MainDetailBrush), nameof(BackupDetail), nameof(BackupTooltip) }) Raise(n); }
-    private Sdm.Shared.RoomStatus? _client;
+    private RoomStatus? _client;
     /// <summary>
     /// The backup warning compares against the main's PowerPoint, so a new main status also raises
     /// the backup texts.
     /// </summary>
-    public Sdm.Shared.RoomStatus? Client { get => _client; set { _client = value; Raise(nameof(Client)); Raise(nameof(ClientText)); Raise(nameof(FreeText)); Raise(nameof(LowSpace)); Raise(nameof(PlaybackText)); Raise(nameof(PlaybackBrush)); RaiseBackup(); } }
+    public RoomStatus? Client { get => _client; set { _client = value; Raise(nameof(Client)); Raise(nameof(ClientText)); Raise(nameof(FreeText)); Raise(nameof(LowSpace)); Raise(nameof(PlaybackText)); Raise(nameof(PlaybackBrush)); RaiseBackup(); } }
     /// <summary>Latest known Room Client release; a client reporting an older version gets flagged. Null until checked.</summary>
     public static string? LatestRoomClientVersion { get; set; }
     /// <summary>
     /// Nothing is added until LatestRoomClientVersion has been set, so no update hint shows before
     /// the release check finishes.
     /// </summary>
-    private static string Outdated(Sdm.Shared.RoomStatus c) => LatestRoomClientVersion is { } latest && Sdm.Shared.Updates.IsNewer(latest, c.Version)
+    private static string Outdated(RoomStatus c) => LatestRoomClientVersion is { } latest && Updates.IsNewer(latest, c.Version)
         ? $" · update to {latest} available" : "";
     /// <summary>
     /// Call after LatestRoomClientVersion changes: it is static, so no instance raises on its own,
@@ -117,12 +118,11 @@ public sealed class RoomVm : INotifyPropertyChanged
     {
         get
         {
-            string main = "Main machine: " + (Client != null ? $"Room Client {Client.Version} on {Client.MachineName}{(Client.Platform is null ? "" : " (" + Client.Platform + ")")}{(Client.Converts?.Contains("keynote") == true ? " · converts Keynote decks" : "")}" + Outdated(Client) : Config.ClientId == null ? "added by hand (no Room Client)" : "Room Client not answering");
-            return main;
+            return "Main machine: " + (Client != null ? $"Room Client {Client.Version} on {Client.MachineName}{(Client.Platform is null ? "" : " (" + Client.Platform + ")")}{(Client.Converts?.Contains("keynote") == true ? " · converts Keynote decks" : "")}" + Outdated(Client) : Config.ClientId == null ? "added by hand (no Room Client)" : "Room Client not answering");
         }
     }
     /// <summary>"312 GB free" — blank when the room hasn't reported disk space.</summary>
-    public string FreeText => Client is { TotalBytes: > 0 } c ? Sdm.Shared.Protocol.FormatBytes(c.FreeBytes) + " free" : "";
+    public string FreeText => Client is { TotalBytes: > 0 } c ? Protocol.FormatBytes(c.FreeBytes) + " free" : "";
     /// <summary>
     /// Same 5 GiB threshold as the backup warning, so the main and backup are judged alike.
     /// </summary>
@@ -161,9 +161,9 @@ public sealed class RoomVm : INotifyPropertyChanged
     private string _counts = "";
     public string Counts { get => _counts; set { _counts = value; Raise(nameof(Counts)); } }
 
-    private System.Collections.Generic.List<RoomFileRow> _files = new();
+    private List<RoomFileRow> _files = new();
     /// <summary>Rows for the room's file list: deck name, details and a flag.</summary>
-    public System.Collections.Generic.List<RoomFileRow> Files { get => _files; set { _files = value; Raise(nameof(Files)); Raise(nameof(FilesHeader)); } }
+    public List<RoomFileRow> Files { get => _files; set { _files = value; Raise(nameof(Files)); Raise(nameof(FilesHeader)); } }
     /// <summary>"On the room PC (12)" — or "(not reachable)" until a listing has arrived.</summary>
     public string FilesHeader => _filesKnown ? $"On the room PC ({_files.Count})" : "On the room PC (not reachable)";
     /// <summary>False until the room has answered at least once — so the header can say the room's PC isn't reachable rather than that it has nothing synced.</summary>
@@ -173,9 +173,9 @@ public sealed class RoomVm : INotifyPropertyChanged
     /// listing has arrived.
     /// </summary>
     public bool FilesKnown { get => _filesKnown; set { _filesKnown = value; Raise(nameof(FilesKnown)); Raise(nameof(FilesHeader)); } }
-    public System.Collections.Generic.List<Sdm.Shared.RoomFile> RawFiles { get; set; } = new();
+    public List<RoomFile> RawFiles { get; set; } = new();
     public DateTime LastListing { get; set; } = DateTime.MinValue;
-    public System.Collections.Generic.List<Sdm.Shared.RoomFile> BackupRawFiles { get; set; } = new();
+    public List<RoomFile> BackupRawFiles { get; set; } = new();
     public DateTime BackupLastListing { get; set; } = DateTime.MinValue;
     public DateTime MainUsedWriteAt { get; set; } = DateTime.MinValue;
     public DateTime BackupUsedWriteAt { get; set; } = DateTime.MinValue;
