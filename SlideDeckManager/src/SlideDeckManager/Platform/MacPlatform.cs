@@ -265,7 +265,7 @@ public sealed partial class MacPlatform : IPlatform
         {
             // Trim removes the trailing space when the version is null or empty.
             if (HasPowerPoint) return $"PowerPoint {AppVersion(PowerPointApp)}".Trim();
-            return KeynoteAvailable ? $"Keynote {AppVersion(KeynoteApp)}".Trim() : (string?)null;
+            return KeynoteAvailable ? $"Keynote {AppVersion(KeynoteApp)}".Trim() : null;
         }
     }
 

@@ -134,12 +134,12 @@ public sealed class Database
         }
     }
 
-    private static string? D(DateTime? d) => d?.ToString("o", CultureInfo.InvariantCulture);
+    private static string? DateText(DateTime? d) => d?.ToString("o", CultureInfo.InvariantCulture);
     /// <summary>
     /// Returns null for DBNull, non-text values and text that does not parse, so callers decide
     /// their own fallback.
     /// </summary>
-    private static DateTime? PD(object? v) => v is string s && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : (DateTime?)null;
+    private static DateTime? ParseDate(object? v) => v is string s && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : null;
 
     public List<Deck> LoadDecks()
     {
@@ -154,30 +154,30 @@ public sealed class Database
             using var r = cmd.ExecuteReader();
             // NULL arrives as DBNull, which fails the string cast, so missing text columns load as
             // an empty string rather than null.
-            string S(string col) => r[col] as string ?? "";
+            string Text(string col) => r[col] as string ?? "";
             while (r.Read())
             {
                 var d = new Deck
                 {
-                    Id = S("id"), FileName = S("file_name"),
-                    SourcePath = S("source_path"), LibraryPath = S("library_path"), Kind = S("kind"),
+                    Id = Text("id"), FileName = Text("file_name"),
+                    SourcePath = Text("source_path"), LibraryPath = Text("library_path"), Kind = Text("kind"),
                     SizeBytes = r["size_bytes"] is long n ? n : 0,
                     RoomId = r["room_id"] as string,
-                    Status = Enum.TryParse<DeckStatus>(S("status"), out var st) ? st : DeckStatus.New,
-                    Note = S("note"), CheckedBy = r["checked_by"] as string, CheckedAt = PD(r["checked_at"]),
-                    ImportedAt = PD(r["imported_at"]) ?? DateTime.Now, SentName = r["sent_name"] as string,
-                    SentAt = PD(r["sent_at"]), SentTargets = r["sent_targets"] as string,
+                    Status = Enum.TryParse<DeckStatus>(Text("status"), out var st) ? st : DeckStatus.New,
+                    Note = Text("note"), CheckedBy = r["checked_by"] as string, CheckedAt = ParseDate(r["checked_at"]),
+                    ImportedAt = ParseDate(r["imported_at"]) ?? DateTime.Now, SentName = r["sent_name"] as string,
+                    SentAt = ParseDate(r["sent_at"]), SentTargets = r["sent_targets"] as string,
                     BackupPending = r["backup_pending"] is long b && b != 0,
-                    Info = S("info"), AspectRatio = r["aspect"] is double a ? a : 0,
+                    Info = Text("info"), AspectRatio = r["aspect"] is double a ? a : 0,
                     SlideCount = r["slide_count"] is long sc ? (int)sc : 0,
-                    PreviewState = S("preview_state") is { Length: > 0 } ps ? ps : "Pending",
+                    PreviewState = Text("preview_state") is { Length: > 0 } ps ? ps : "Pending",
                     LastError = r["last_error"] as string,
                     ConvertedPath = r["converted_path"] as string,
                     SendSizeBytes = r["send_size"] is long ss ? ss : 0,
-                    SentAsFolder = r["sent_folder"] is long sf0 && sf0 != 0,
+                    SentAsFolder = r["sent_folder"] is long sf && sf != 0,
                     SendBase = r["send_base"] as string,
                     MediaInfo = r["media_info"] as string ?? "",
-                    UsedAt = PD(r["used_at"]),
+                    UsedAt = ParseDate(r["used_at"]),
                     UsedOnMain = r["used_main"] is long um ? um != 0 : null,
                     UsedOnBackup = r["used_backup"] is long ub ? ub != 0 : null,
                     AddedInRoom = r["added_room"] is long ar && ar != 0,
@@ -187,7 +187,7 @@ public sealed class Database
                 // had by default, so one bad row never stops the library loading.
                 try
                 {
-                    d.Warnings = JsonSerializer.Deserialize<List<string>>(S("warnings")) ?? [];
+                    d.Warnings = JsonSerializer.Deserialize<List<string>>(Text("warnings")) ?? [];
                 }
                 catch
                 {
@@ -234,10 +234,10 @@ public sealed class Database
             // Times are stored as round-trip "o" text, for example
             // 2024-03-05T14:30:00.0000000+01:00 for a local time, which PD reads back with the
             // same kind.
-            cmd.Parameters.AddWithValue("$ca", D(d.CheckedAt) ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$ia", D(d.ImportedAt));
+            cmd.Parameters.AddWithValue("$ca", DateText(d.CheckedAt) ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$ia", DateText(d.ImportedAt));
             cmd.Parameters.AddWithValue("$sn", d.SentName ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$sa", D(d.SentAt) ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$sa", DateText(d.SentAt) ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$st", d.SentTargets ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$bp", d.BackupPending ? 1 : 0);
             // Warnings are stored as a JSON array, for example ["No fonts"], and read back by
@@ -253,7 +253,7 @@ public sealed class Database
             cmd.Parameters.AddWithValue("$sf", d.SentAsFolder ? 1 : 0);
             cmd.Parameters.AddWithValue("$sb", d.SendBase ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$mi", d.MediaInfo);
-            cmd.Parameters.AddWithValue("$ua", D(d.UsedAt) ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$ua", DateText(d.UsedAt) ?? (object)DBNull.Value);
             // Keeps three states: 1 for true, 0 for false, NULL for unknown, matching how
             // LoadDecks reads used_main and used_backup.
             cmd.Parameters.AddWithValue("$um", d.UsedOnMain.HasValue ? d.UsedOnMain.Value ? 1 : 0 : DBNull.Value);
@@ -291,7 +291,7 @@ public sealed class Database
             // this insert.
             cmd.CommandText =
                 "INSERT INTO log (time, operator, action, room, file, detail, deck_id) VALUES ($t,$o,$a,$r,$f,$d,$id); SELECT last_insert_rowid();";
-            cmd.Parameters.AddWithValue("$t", D(e.Time)!);
+            cmd.Parameters.AddWithValue("$t", DateText(e.Time)!);
             cmd.Parameters.AddWithValue("$o", op);
             cmd.Parameters.AddWithValue("$a", action);
             cmd.Parameters.AddWithValue("$r", room);
@@ -320,7 +320,7 @@ public sealed class Database
                 list.Add(new LogEntry
                 {
                     Id = (long)r["id"],
-                    Time = PD(r["time"]) ?? DateTime.MinValue,
+                    Time = ParseDate(r["time"]) ?? DateTime.MinValue,
                     Operator = r["operator"] as string ?? "",
                     Action = r["action"] as string ?? "",
                     Room = r["room"] as string ?? "",
