@@ -454,7 +454,7 @@ public sealed partial class MacPlatform : IPlatform
             // This is reached only when ExportPdf returned, so the PDF exists.
             log.Add($"{via} PDF export: {new FileInfo(pdf).Length} bytes");
 
-            var (total, aspect) = Imaging.RenderPdfPages(pdf, dir, 400, null);
+            var (total, aspect) = Imaging.RenderPdfPages(pdf, dir, limit: 400);
             log.Add($"PDF pages rendered: {total}");
             // Values the caller already set take priority over those read from the PDF.
             if (r.SlideCount == 0) r.SlideCount = total;
@@ -630,7 +630,7 @@ public sealed partial class MacPlatform : IPlatform
 
             using var bmp = Imaging.Load(png);
             // Saves as slide_001.png at 960×540, the same naming the PDF rendering path uses.
-            Imaging.SaveOnCanvas(bmp, Path.Combine(dir, "slide_001.png"), 960, 540);
+            Imaging.SaveOnCanvas(bmp, Path.Combine(dir, "slide_001.png"), Imaging.PreviewWidth, Imaging.PreviewHeight);
             log.Add("Used Quick Look's picture of the first slide.");
             return true;
         }

@@ -218,8 +218,8 @@ public sealed class WindowsPlatform : IPlatform
             // A missing PDF is logged as 0 bytes rather than throwing here.
             long pdfBytes = File.Exists(pdf) ? new FileInfo(pdf).Length : 0;
             log.Add($"PDF copy: {pdfBytes} bytes");
-            // Item1 of the result is the number of pages rendered. Pages are rendered at 400.
-            int pages = Imaging.RenderPdfPages(pdf, dir, 400).Item1;
+            // At most 400 pages are rendered.
+            int pages = Imaging.RenderPdfPages(pdf, dir, limit: 400).pages;
             log.Add($"PDF pages rendered: {pages}");
         }
         finally
@@ -238,7 +238,7 @@ public sealed class WindowsPlatform : IPlatform
             pres = OpenPresentation(app, path, withWindow);
             CollectInfo(pres, r, ref infoDone);
             float w = pres.PageSetup.SlideWidth, h = pres.PageSetup.SlideHeight;
-            int longSide = 960;
+            int longSide = Imaging.PreviewWidth;
             // The height follows the slide's aspect ratio. For example, a 960 x 540 pt slide gives
             // 960 * 540 / 960 = 540. Math.Max keeps a zero width from dividing by zero.
             int shortSide = (int)Math.Round(longSide * h / Math.Max(w, 1));

@@ -333,7 +333,7 @@ public sealed class PreviewService : IDisposable
                 pages.Add(new PictureSlide { ImagePath = jpegPath, Format = "jpeg", X = x, Y = y, Cx = cx, Cy = cy, Name = $"PDF page {i + 1}" });
 
                 // And a thumbnail for the preview window.
-                Imaging.SaveOnCanvas(bitmap, Path.Combine(dir, $"slide_{i + 1:000}.png"), 960, 540);
+                Imaging.SaveOnCanvas(bitmap, Path.Combine(dir, $"slide_{i + 1:000}.png"), Imaging.PreviewWidth, Imaging.PreviewHeight);
             }
 
             // The pptx goes beside the library copy with the same base name, so converting again

@@ -23,7 +23,7 @@ public static class ShareFiles
                  .Select(n => n!)
                  .ToList();
 
-    // --- work-in-progress file sharing (docs/14) ----------------------------
+    // --- work-in-progress file sharing ----------------------------
 
     public sealed class CollectedItem
     {
@@ -41,7 +41,7 @@ public static class ShareFiles
         string File, long BytesDone, long BytesTotal, int FilesDone, int FilesTotal);
 
     /// Every folder inside [folder] that may be introduced as a whole work-in-progress
-    /// deck — same exclusions as files (docs/14 §2).
+    /// deck — same exclusions as files.
     public static List<string> ListFolderNames(string folder) =>
         Directory.EnumerateDirectories(folder)
                  .Select(Path.GetFileName)
@@ -75,7 +75,7 @@ public static class ShareFiles
 
     /// Copies a whole local slide folder to the share — the folder's PNGs under
     /// [finalName], a `.sdmpart` staging folder alongside, one folder-level rename at
-    /// the end (docs/14 §3.2). PNGs copy byte-for-byte.
+    /// the end. PNGs copy byte-for-byte.
     public static int CopyFolderSafely(
         string source, string folder, string finalName, IProgress<double>? progress)
     {
@@ -155,7 +155,7 @@ public static class ShareFiles
     }
 
     /// Moves the [names] that are already on the share into _old/, each with a version
-    /// number so nothing is ever overwritten and nothing is deleted (docs/11 §2.1).
+    /// number so nothing is ever overwritten and nothing is deleted.
     public static void Archive(string folder, IEnumerable<string> names)
     {
         var toArchive = names.ToList();
@@ -174,7 +174,7 @@ public static class ShareFiles
         }
     }
 
-    /// Copies [source] to [folder]\[finalName] in a safe order (docs/11 §3.2):
+    /// Copies [source] to [folder]\[finalName] in a safe order:
     ///
     ///   1. copy to a staging name   yourfile.pptx.sdmpart   (hidden attribute set,
     ///      since there is no filename to hide behind)
@@ -252,7 +252,7 @@ public static class ShareFiles
 
     /// Tells the share which desktop picture is in force — same staging + size
     /// check discipline as ordinary transfers, but the single file is replaced in
-    /// place rather than renamed per event (docs/13 §8). [source] == null deletes
+    /// place rather than renamed per event. [source] == null deletes
     /// the tip at an event's clear-down. Returns true when the tip now holds
     /// [source].
     public static bool PushDesktopImage(string shareRoot, string? source, string? eventName)
