@@ -199,7 +199,7 @@ public sealed class SendService
                 // never sits beside the version it replaces.
                 SendPlan plan = Versioning.Plan(ShareFiles.ListNames(folder), deck.SendName, previous);
                 ShareFiles.Archive(folder, plan.ToArchive);
-                foreach (string name in plan.ToArchive) Sdm.Shared.DeckInfo.Delete(folder, name);
+                foreach (string name in plan.ToArchive) DeckInfo.Delete(folder, name);
                 ShareFiles.CopySafely(deck.SendPath, folder, plan.FinalName, progress);
                 TryWriteInfo(folder, BuildInfo(deck, plan.FinalName, asImages: false));
                 return (plan.FinalName, plan.ToArchive);
@@ -266,7 +266,7 @@ public sealed class SendService
             return;
         }
         string folderName = Path.GetFileNameWithoutExtension(deck.SendName);
-        // The mirror of line 172: only a previous folder send is handed to the folder planner.
+        // The mirror of SendAsync: only a previous folder send is handed to the folder planner.
         string? previous = deck.SentAsFolder ? deck.SentName : null;
         try
         {
@@ -276,7 +276,7 @@ public sealed class SendService
                 Directory.CreateDirectory(folder);
                 SendPlan plan = Versioning.PlanFolder(ShareFiles.ListFolderNames(folder), folderName, previous);
                 ShareFiles.ArchiveFolders(folder, plan.ToArchive);
-                foreach (string name in plan.ToArchive) Sdm.Shared.DeckInfo.Delete(folder, name);
+                foreach (string name in plan.ToArchive) DeckInfo.Delete(folder, name);
                 int count = ShareFiles.CopyFolderSafely(images, folder, plan.FinalName, progress);
                 TryWriteInfo(folder, BuildInfo(deck, plan.FinalName, asImages: true));
                 return (plan.FinalName, plan.ToArchive, count);
@@ -319,9 +319,8 @@ public sealed class SendService
         bool asFolder = deck.SentAsFolder;
         string account = _s.Config.AccountName, password = CredentialStore.LoadPassword();
         var problems = new List<string>();
-        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
+        foreach ((string key, string folder) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
         {
-            string folder = dest;
             if (!await IsReachableAsync(folder))
             {
                 // The primary must succeed; the backup is best effort, and its problems are only
@@ -338,7 +337,7 @@ public sealed class SendService
                     string source = Path.Combine(folder, name);
                     string withdrawn = Path.Combine(folder, "_withdrawn");
                     // Pulling the deck back removes it from the running order, so its read-me goes too.
-                    Sdm.Shared.DeckInfo.Delete(folder, name);
+                    DeckInfo.Delete(folder, name);
                     if (asFolder)
                     {
                         if (!Directory.Exists(source)) return false;
@@ -408,7 +407,7 @@ public sealed class SendService
                     // same name; only clashing older entries are archived.
                     SendPlan plan = Versioning.PlanFolderFixed(ShareFiles.ListFolderNames(folder), name);
                     ShareFiles.ArchiveFolders(folder, plan.ToArchive);
-                    foreach (string old in plan.ToArchive) Sdm.Shared.DeckInfo.Delete(folder, old);
+                    foreach (string old in plan.ToArchive) DeckInfo.Delete(folder, old);
                     ShareFiles.CopyFolderSafely(images!, folder, name, null);
                     TryWriteInfo(folder, info);
                     return plan.ToArchive;
@@ -417,7 +416,7 @@ public sealed class SendService
                 {
                     SendPlan plan = Versioning.PlanFixed(ShareFiles.ListNames(folder), name);
                     ShareFiles.Archive(folder, plan.ToArchive);
-                    foreach (string old in plan.ToArchive) Sdm.Shared.DeckInfo.Delete(folder, old);
+                    foreach (string old in plan.ToArchive) DeckInfo.Delete(folder, old);
                     ShareFiles.CopySafely(deck.SendPath, folder, name, null);
                     TryWriteInfo(folder, info);
                     return plan.ToArchive;
@@ -437,13 +436,13 @@ public sealed class SendService
         }
     }
 
-    private Sdm.Shared.DeckInfo BuildInfo(Deck deck, string nameOnShare, bool asImages)
+    private DeckInfo BuildInfo(Deck deck, string nameOnShare, bool asImages)
     {
         string media = deck.MediaInfo;
         // A room that gets PNG slides loses embedded media, so the note says so whenever there was
         // any.
         if (asImages && media.Length > 0) media += " — not included: this room gets PNG slides";
-        return new Sdm.Shared.DeckInfo
+        return new DeckInfo
         {
             Name = nameOnShare,
             OriginalName = deck.IsRenamed || deck.ConvertedPath != null ? deck.FileName : null,
@@ -459,11 +458,11 @@ public sealed class SendService
     }
 
     /// <summary>A note that couldn't be written never blocks the deck itself.</summary>
-    private static void TryWriteInfo(string folder, Sdm.Shared.DeckInfo info)
+    private static void TryWriteInfo(string folder, DeckInfo info)
     {
         // All errors are swallowed on purpose; a deck on the share counts as sent even without its
         // note.
-        try { Sdm.Shared.DeckInfo.Write(folder, info); } catch { }
+        try { DeckInfo.Write(folder, info); } catch { }
     }
 
     /// <summary>The read-me is written at send time, so fixing a note on a deck that's already up
@@ -483,14 +482,13 @@ public sealed class SendService
         string[] targets = (deck.SentTargets ?? "primary").Split(',', StringSplitOptions.RemoveEmptyEntries);
         string account = _s.Config.AccountName, password = CredentialStore.LoadPassword();
         bool allDone = true;
-        foreach ((string key, string dest) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
+        foreach ((string key, string folder) in room.Destinations().Where(d => targets.Contains(d.Role)).Select(d => (d.Role, SharePaths.Local(d.Destination))))
         {
-            string folder = dest;
             if (!await IsReachableAsync(folder)) { allDone = false; continue; }
             var info = BuildInfo(deck, deck.SentName, deck.SentAsFolder);
             bool ok = await Task.Run(() =>
             {
-                try { Connect(folder, account, password); Sdm.Shared.DeckInfo.Write(folder, info); return true; }
+                try { Connect(folder, account, password); DeckInfo.Write(folder, info); return true; }
                 catch { return false; }
             });
             allDone &= ok;
