@@ -177,7 +177,7 @@ public sealed class SyncService
             GeneratedAt = DateTime.UtcNow,
             ForRequest = backup ? vm.BackupRefreshHandled : vm.MainRefreshHandled,
             RoomName = cfg.Name,
-            Role = backup ? "backup" : "main",
+            Role = backup ? RoomRoles.Backup : RoomRoles.Main,
             Operator = _s.OperatorName,
             Actions = actions,
             Decks = _s.Decks.Where(d => d.RoomId == cfg.Id && d.SentName != null &&
