@@ -78,7 +78,7 @@ public sealed class RoomVm : INotifyPropertyChanged
             return path + (online != false ? (linked ? " · Room Client not answering" : " · added by hand (no Room Client)") : " · not reachable");
         var parts = new List<string> { c.MachineName + (c.Platform is null ? "" : " (" + c.Platform + ")"), "Room Client " + c.Version };
         if (c.TotalBytes > 0) parts.Add(Protocol.FormatBytes(c.FreeBytes) + " free");
-        if (c.Converts?.Contains("keynote") == true) parts.Add("converts Keynote");
+        if (c.Converts?.Contains(Conversion.Keynote) == true) parts.Add("converts Keynote");
         return string.Join(" · ", parts) + Outdated(c);
     }
     /// <summary>Card secondary lines: what's at each share and whether Slide Deck Manager is there.</summary>
@@ -118,7 +118,7 @@ public sealed class RoomVm : INotifyPropertyChanged
     {
         get
         {
-            return "Main machine: " + (Client != null ? $"Room Client {Client.Version} on {Client.MachineName}{(Client.Platform is null ? "" : " (" + Client.Platform + ")")}{(Client.Converts?.Contains("keynote") == true ? " · converts Keynote decks" : "")}" + Outdated(Client) : Config.ClientId == null ? "added by hand (no Room Client)" : "Room Client not answering");
+            return "Main machine: " + (Client != null ? $"Room Client {Client.Version} on {Client.MachineName}{(Client.Platform is null ? "" : " (" + Client.Platform + ")")}{(Client.Converts?.Contains(Conversion.Keynote) == true ? " · converts Keynote decks" : "")}" + Outdated(Client) : Config.ClientId == null ? "added by hand (no Room Client)" : "Room Client not answering");
         }
     }
     /// <summary>"312 GB free" — blank when the room hasn't reported disk space.</summary>

@@ -47,10 +47,10 @@ public sealed class KeynoteService
         {
             var cfg = _s.Config.Room(r.Id);
             if (cfg is null) continue;
-            if (r.Online == true && r.Client?.Converts?.Contains("keynote") == true
+            if (r.Online == true && r.Client?.Converts?.Contains(Conversion.Keynote) == true
                 && !string.IsNullOrWhiteSpace(cfg.Path))
                 yield return (SharePaths.Local(cfg.Path), cfg.Name + (cfg.HasBackup ? " (main)" : ""));
-            if (r.BackupOnline == true && r.BackupClient?.Converts?.Contains("keynote") == true
+            if (r.BackupOnline == true && r.BackupClient?.Converts?.Contains(Conversion.Keynote) == true
                 && cfg.HasBackup)
                 yield return (SharePaths.Local(cfg.BackupPath), cfg.Name + " (backup)");
         }
@@ -164,7 +164,7 @@ public sealed class KeynoteService
                     ShareFiles.CopySafely(source, folder, id + ".key");
                     Conversion.WriteJson(Conversion.RequestPath(root, id), new ConversionRequest
                     {
-                        Id = id, Name = name, Kind = "keynote",
+                        Id = id, Name = name, Kind = Conversion.Keynote,
                         RequestedAt = DateTime.UtcNow
                     });
 

@@ -290,7 +290,7 @@ public static class ShareFiles
         }
         File.Move(part, destPath, overwrite: true);
 
-        var info = new Sdm.Shared.DesktopImageInfo
+        var info = new DesktopImageInfo
         {
             FileName = fileName,
             SetAt = DateTime.Now,

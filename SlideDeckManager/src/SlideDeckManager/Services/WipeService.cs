@@ -23,7 +23,7 @@ public sealed class WipeTarget
     /// The Client has to let go of the files before they can be deleted. A Client too old to carry out
     /// the order can't do that.
     /// </summary>
-    public bool ClientCanWipe => ClientVersion is { } v && !Sdm.Shared.Updates.IsNewer(WipeService.ClientVersionNeeded, v);
+    public bool ClientCanWipe => ClientVersion is { } v && !Updates.IsNewer(WipeService.ClientVersionNeeded, v);
 
     /// <summary>The machine answered: the wipe ran on it.</summary>
     public bool Reached { get; set; }
