@@ -96,7 +96,7 @@ public sealed class PreviewService : IDisposable
     public static string PreviewFolder(string library, string deckId) => Path.Combine(library, "previews", deckId);
 
     /// <summary>
-    /// The slips to show for a deck, in order: for images the deck file itself,
+    /// The pictures to show for a deck, in order: for images the deck file itself,
     /// otherwise the thumbnails already made, in name order.
     /// </summary>
     public static List<string> PreviewFiles(string library, Deck deck)
@@ -163,7 +163,7 @@ public sealed class PreviewService : IDisposable
                 PowerPoint(deck.LibraryPath, folder, ext, result);
                 break;
             case "pdf":
-                PdfToPowerPoint(deck, folder, cfg.PdfSlideWidth, result, cfg.BackdropIfPresent is { } _b ? File.ReadAllBytes(_b) : null, cfg.BackdropColourHex);
+                PdfToPowerPoint(deck, folder, cfg.PdfSlideWidth, result, cfg.BackdropIfPresent is { } backdrop ? File.ReadAllBytes(backdrop) : null, cfg.BackdropColourHex);
                 break;
             case "image":
                 Image(deck, result);
@@ -195,9 +195,9 @@ public sealed class PreviewService : IDisposable
                 {
                     // A recorded conversion failure is kept rather than replaced with the waiting
                     // message.
-                    result.State = deck.PreviewState.StartsWith("Keynote conversion failed")
+                    result.State = deck.PreviewState.StartsWith(KeynoteService.FailedPrefix)
                         ? deck.PreviewState
-                        : "Waiting for a Mac with Keynote. Run the Room Client on a Mac that has Keynote installed (it can be a spare Mac added as a room and switched off for sending).";
+                        : KeynoteService.NoConverterState;
                     result.Info = "Keynote (waiting to be converted to PowerPoint)";
                 }
                 break;
@@ -244,7 +244,7 @@ public sealed class PreviewService : IDisposable
                 r.Warnings.Add("The file isn't a valid PowerPoint file (it may be damaged or password protected).");
             }
         }
-        // Without PowerPoint the other checks still ran, but no slips can be drawn.
+        // Without PowerPoint the other checks still ran, but no slides can be drawn.
         if (Os.PresentationApp is null)
         {
             r.State = $"PowerPoint isn't installed on {Os.ThisComputer}, so slides can't be shown. The other checks still ran — use Open file to view it.";

@@ -146,7 +146,7 @@ public sealed class SendService
         // anything else is an issue needing a manual retry.
         if (deck.NeedsConversion && deck.ConvertedPath is null)
         {
-            if (deck.Kind == "keynote" && !deck.PreviewState.StartsWith("Keynote conversion failed"))
+            if (deck.Kind == "keynote" && !deck.PreviewState.StartsWith(KeynoteService.FailedPrefix))
                 SetWaiting(deck, "Waiting for the Keynote deck to be converted to PowerPoint on a Mac with Keynote. It will send automatically.");
             else if (deck.Kind == "pdf" && deck.PreviewState is "Pending" or "Working")
                 SetWaiting(deck, "Waiting for the PDF to be converted to PowerPoint. It will send automatically.");
