@@ -498,7 +498,7 @@ public sealed partial class MacPlatform : IPlatform
 
 
 
-    // ---- RunAppleScript takes lines ------------------------------
+    // ------------------------------------------------------- AppleScript -
 
     private static void RunAppleScript(TimeSpan timeout, string[] lines, string app, params string[] args)
     {
