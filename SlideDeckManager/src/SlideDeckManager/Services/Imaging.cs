@@ -142,8 +142,8 @@ public static class Imaging
 
         // Adding an alpha channel here would also fill the holes in the glyphs with
         // black once the room flattens the layer; the image is opaque anyway.
-        using var canvas_bmp = new SKBitmap(cw, ch, SKColorType.Rgb888x, SKAlphaType.Opaque);
-        using (var canvas = new SKCanvas(canvas_bmp))
+        using var canvasBitmap = new SKBitmap(cw, ch, SKColorType.Rgb888x, SKAlphaType.Opaque);
+        using (var canvas = new SKCanvas(canvasBitmap))
         {
             // The backdrop lock is held only while the shared bitmap and fill are drawn, so
             // SetBackdrop can't dispose the picture mid-draw; the slide itself is drawn outside
@@ -159,7 +159,7 @@ public static class Imaging
                 new SKRect((cw - nw) / 2, (ch - nh) / 2, (cw - nw) / 2 + nw, (ch - nh) / 2 + nh),
                 Paint);
         }
-        SavePng(canvas_bmp, path);
+        SavePng(canvasBitmap, path);
     }
 
     /// <summary>The size within the screen at the same aspect ratio.</summary>
@@ -231,7 +231,7 @@ public static class Imaging
     /// numbers, as a separate PNG. Returns the page count and the aspect ratio
     /// of the first rendered page.</summary>
     public static (int pages, double ratio) RenderPdfPages(string pdfPath, string dir, int limit,
-        System.Collections.Generic.ISet<int>? skip = null)
+        ISet<int>? skip = null)
     {
         using var doc = PdfDoc.Open(pdfPath);
         double firstRatio = 0;
@@ -257,7 +257,7 @@ public static class Imaging
     /// 1000 pages. Each page in its own shape; whatever isn't filled with
     /// content is the colour and the chosen picture.</summary>
     public static int RenderPdfToCanvas(string pdfPath, string folder, int cw, int ch,
-        System.Collections.Generic.ISet<int>? skip = null)
+        ISet<int>? skip = null)
     {
         using var doc = PdfDoc.Open(pdfPath);
         int count = Math.Min(doc.PageCount, 1000);
@@ -278,9 +278,9 @@ public static class Imaging
 
     /// <summary>Installed font families, for checking
     /// whether the fonts a deck specifies are also available here.</summary>
-    public static System.Collections.Generic.HashSet<string> InstalledFonts()
+    public static HashSet<string> InstalledFonts()
     {
-        var set = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
             foreach (var name in SKFontManager.Default.FontFamilies) set.Add(name);

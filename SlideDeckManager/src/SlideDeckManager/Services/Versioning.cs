@@ -4,7 +4,7 @@ namespace SlideDeckManager.Services;
 
 /// <summary>The file or folder name a send will put in the destination, and what it will set aside.</summary>
 /// <param name="FinalName">Written under this name (extension or ".sdmdir" included).</param>
-/// <param name="ToArchive">Names already there that are versions of the same deck: set aside under _Archive.</param>
+/// <param name="ToArchive">Names already there that are versions of the same deck: set aside under _old.</param>
 /// <param name="Overwrite">Re-send under the same name: overwrite the same version instead of setting an older one aside.</param>
 public sealed record SendPlan(string FinalName, IReadOnlyList<string> ToArchive, bool Overwrite);
 
