@@ -338,7 +338,7 @@ public static class ShareFiles
             {
                 if (info.Name.Equals("_old", StringComparison.OrdinalIgnoreCase)
                     || info.Name.Equals("_withdrawn", StringComparison.OrdinalIgnoreCase)
-                    || info.Name.Equals("_removed", StringComparison.OrdinalIgnoreCase))
+                    || info.Name.Equals(Protocol.RemovedFolder, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
