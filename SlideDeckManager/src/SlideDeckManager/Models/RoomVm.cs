@@ -91,7 +91,7 @@ public sealed class RoomVm : INotifyPropertyChanged
     /// </summary>
     public string BackupDetail => HasBackupMachine ? "Backup: " + Detail(BackupClient, BackupOnline, Config.BackupDestination!, Config.BackupClientId != null) : "";
     public string BackupTooltip => HasBackupMachine ? "Backup machine share: " + Config.BackupDestination : "Add a backup machine in Settings → Rooms (Find rooms pairs it automatically).";
-    /// <summary>Single-card view: raise everything the redesigned room card binds to.</summary>
+    /// <summary>Raise everything the room card binds to.</summary>
     private void RaiseCard() { foreach (var n in new[] { nameof(MainPillText), nameof(MainPillBrush), nameof(HasBackupMachine), nameof(BackupPillText), nameof(BackupPillBrush),
         nameof(MainDetail), nameof(MainTooltip), nameof(MainDetailBrush), nameof(BackupDetail), nameof(BackupTooltip) }) Raise(n); }
     private RoomStatus? _client;
